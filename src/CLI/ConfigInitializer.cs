@@ -1,5 +1,6 @@
-using SpecSync.CLI.Options;
+using BoDi;
 using SpecSync.Configuration;
+using SpecSync.Configuration.Wizards;
 using SpecSync.Integration;
 using SpecSync.Shared;
 using SpecSync.Synchronization;
@@ -34,16 +35,21 @@ namespace SpecSync.CLI
             public string? JiraTestCaseIssueTypeName { get; set; }
             public string? JiraCustomStepsFieldName { get; set; }
             
-            public ConfigInitSettings()
+            public ConfigInitSettings(SpecSyncProduct product)
             {
-                Product = Program.GetProduct();
+                Product = product;
             }
         }
         private readonly IPasswordHelper _passwordHelper;
-        private readonly IConsole _console = new InteractiveConsole(null);
+        private readonly IConsole _console;
+        private readonly SpecSyncProduct _product;
+        private readonly Action<IObjectContainer, SpecSyncProduct> _configureContainerForProduct;
 
-        public ConfigInitializer()
+        public ConfigInitializer(IConsole console, SpecSyncProduct product, Action<IObjectContainer, SpecSyncProduct> configureContainerForProduct)
         {
+            _console = console;
+            _product = product;
+            _configureContainerForProduct = configureContainerForProduct;
             _passwordHelper = new ConsolePasswordHelper(_console);
         }
 
@@ -51,7 +57,7 @@ namespace SpecSync.CLI
         /// The wizard ends as cancelled when the user declines, when input is cancelled, or when no
         /// interactive console is available. In each of these cases "Cancelled." is printed.
         /// </summary>
-        public void Init(InitOptions options)
+        public void Init(InitializeConfigContext options)
         {
             bool cancelled;
             try
@@ -72,13 +78,13 @@ namespace SpecSync.CLI
                 _console.WriteLine("Cancelled.", TraceHighlight.Attention);
         }
 
-        private bool InitInternal(InitOptions options)
+        private bool InitInternal(InitializeConfigContext options)
         {
-            var settings = new ConfigInitSettings();
+            var settings = new ConfigInitSettings(_product);
             // Without an explicit path, the file is "specsync.json" in the current working
             // directory.
-            settings.ConfigFilePath = options.GetConfigFilePath() ?? Path.Combine(Directory.GetCurrentDirectory(), "specsync.json");
-            settings.ProjectUrl = options.GetProjectUrl();
+            settings.ConfigFilePath = options.ConfigFilePath ?? Path.Combine(Directory.GetCurrentDirectory(), "specsync.json");
+            settings.ProjectUrl = options.ProjectUrl;
 
             Welcome(settings);
 
@@ -268,7 +274,7 @@ namespace SpecSync.CLI
         {
             // The Jira section is created up front so that resolving and connecting have a
             // non-null JiraConfiguration to work with.
-            var configuration = new SpecSyncConfiguration { Product = Program.GetProduct() };
+            var configuration = new SpecSyncConfiguration { Product = _product };
             configuration.Jira ??= new JiraConfiguration();
 
             var syncSettings = new SyncSettings
@@ -357,7 +363,7 @@ namespace SpecSync.CLI
             }
         }
 
-        private static void CreateConnector(SyncSettings syncSettings)
+        private void CreateConnector(SyncSettings syncSettings)
         {
             IRemoteConnectionFactory factory = CreateConnectorFactory(syncSettings);
 
@@ -369,7 +375,7 @@ namespace SpecSync.CLI
         /// product-specific registrations, so the connector can be resolved without a full
         /// synchronization run.
         /// </summary>
-        private static IRemoteConnectionFactory CreateConnectorFactory(SyncSettings syncSettings)
+        private IRemoteConnectionFactory CreateConnectorFactory(SyncSettings syncSettings)
         {
             var listener = new ConsoleTraceListener(null);
             var tracer = new SpecSyncTracer(syncSettings, new TaskTimer(), listener);
@@ -382,7 +388,7 @@ namespace SpecSync.CLI
             container.RegisterTypeAs<TestCaseSyncHashCalculator, ITestCaseSyncHashCalculator>();
             container.RegisterTypeAs<ConsolePasswordHelper, IPasswordHelper>();
             container.RegisterTypeAs<InteractiveConsole, IConsole>();
-            Program.ConfigureContainerForProduct(container, syncSettings.Product);
+            _configureContainerForProduct(container, syncSettings.Product);
             return container.Resolve<IRemoteConnectionFactory>();
         }
 

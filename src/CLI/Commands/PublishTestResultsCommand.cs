@@ -37,27 +37,27 @@ public class PublishTestResultsCommand : LocalTestCaseProcessingCommand
     /// </summary>
     public readonly DelimitedOption TestResult = new("--testResult", ';',
                 "The file path of the test result (.trx, .xml or .json) file to publish.", "TEST_RESULT_FILE",
-                "-r", explicitDefaultValueText: "use from config file", deprecatedAlias: "--testResultFile");
+                "-r", defaultValueDescriptor: "use from config file", deprecatedAliases: ["--testResultFile"]);
 
     public readonly ConsoleOption<string> TestResultFormat = new("--testResultFormat",
                 "The file format of the file to publish (use '?' to list possible formats).", "FORMAT", "-f",
-                "use from config file or detect automatically", deprecatedAlias: "--testResultFileFormat");
+                "use from config file or detect automatically", deprecatedAliases: ["--testResultFileFormat"]);
 
     public readonly DelimitedOption AttachedFile = new("--attachFile", ';',
                 "Semicolon separated list of file paths that should be attached to the test run additionally. (e.g. 'error1.png;error2.log')", "FILE",
-                explicitDefaultValueText: "only the test result file is attached", deprecatedAlias: "--attachedFiles");
+                defaultValueDescriptor: "only the test result file is attached", deprecatedAliases: ["--attachedFiles"]);
 
     public readonly ConsoleOption<string> RunName = new("--runName",
                 "The name of the test run to be created. Can also be used as '--testRunSetting \"name=value\"'.", "RUN_NAME",
-                deprecationMessage: null, explicitDefaultValueText: "get from test result file");
+                defaultValueDescriptor: "get from test result file");
 
     public readonly ConsoleOption<string> RunComment = new("--runComment",
                 "The comment or description field of the test run to be created. Can also be used as '--testRunSetting \"comment=value\"'.", "COMMENT",
-                deprecationMessage: null, explicitDefaultValueText: "get from test result file");
+                defaultValueDescriptor: "get from test result file");
 
     public readonly ConsoleOption<string> TestResultComment = new("--testResultComment",
                 "The comment added to the individual test results within the created test run. Can also be used as '--testResultSetting \"comment=value\"'.", "COMMENT",
-                deprecationMessage: null, explicitDefaultValueText: "not specified");
+                defaultValueDescriptor: "not specified");
 
     /// <summary>
     /// Each 'setting=value' entry is not validated here; GetCustomConfigSettings forwards it

@@ -12,11 +12,11 @@ public class ReLinkCommand : ConnectCommand
 {
     public readonly ConsoleOption<int> CloneOpId = new("--cloneOpId",
                 "The Id (e.g. '11') of the Clone Operation the scenarios should be re-linked for.", "CLONE_OP_ID",
-                explicitDefaultValueText: "detect from Test Cases");
+                defaultValueDescriptor: "detect from Test Cases");
 
     public readonly PathOption WorkItemClonesFile = new("--workItemClonesFile",
                 "A path of a CSV file that contains additional Work Item clones to be processed in link tags. The file must have a 'source' and a 'target' column.", "CSV_FILE",
-                explicitDefaultValueText: "no additional Work Item clones provided");
+                defaultValueDescriptor: "no additional Work Item clones provided");
 
     public ReLinkCommand()
         : base("re-link", "Re-link scenarios (local test cases) to cloned Test Cases in Azure DevOps.")

@@ -33,7 +33,7 @@ public abstract class SpecSyncCommand : ConsoleCommand
     public readonly PathOption LicenseFilePath =
         new("--license",
             "The license key or the path to the license file (can be relative to the project folder).", "LICENSE_FILE",
-            explicitDefaultValueText: "use from config file or 'specsync.lic'");
+            defaultValueDescriptor: "use from config file or 'specsync.lic'");
 
     public readonly FlagOption DisableStats =
         new("--disableStats",
@@ -41,12 +41,12 @@ public abstract class SpecSyncCommand : ConsoleCommand
 
     public readonly PathOption LogFile =
         new("--log",
-            "If specified, the output will also be saved to a log file.", "LOG_FILE", explicitDefaultValueText: "no log file written");
+            "If specified, the output will also be saved to a log file.", "LOG_FILE", defaultValueDescriptor: "no log file written");
 
     public readonly DelimitedOption ConfigOverrides =
         new("--configOverride", ';',
             "Can be used to override configuration file settings.", "CONFIG_UPDATE",
-            helpUrl: "https://help.example/specsync-configoverride");
+            seeAlsoLink: "https://help.example/specsync-configoverride");
 
     protected SpecSyncCommand(string name, string description) : base(name, description)
     {

@@ -13,7 +13,7 @@ public class UpgradeCommand : ConsoleCommand
     public readonly PathOption ConfigFilePath = new PathOption(
                 "--config",
                 "The full path or the folder of the configuration file to process.", "CONFIG_FILE", "-c",
-                explicitDefaultValueText: "'specsync.json' file in the current folder");
+                defaultValueDescriptor: "'specsync.json' file in the current folder");
 
     public UpgradeCommand() : base("upgrade", "Upgrades SpecSync configuration")
     {

@@ -45,6 +45,11 @@ namespace SpecSync.CLI.Infrastructure
             return option.IsSpecified(context) ? converter(option.GetValue(context)) : defaultValue;
         }
 
+        public static TOutput GetValueOrDefault<TOption, TOutput>(this Option<TOption> option, CliContext context, Func<TOption, TOutput> converter)
+        {
+            return option.GetValueOrDefault(context, default(TOutput)!, converter);
+        }
+
         public static List<string>? GetValueOrDefaultList(this Option<string[]?> option, CliContext context, List<string>? defaultValue = null)
         {
             // A null array from the parser stays null instead of becoming an empty list.
@@ -66,13 +71,14 @@ namespace SpecSync.CLI.Infrastructure
 
         /// <summary>
         /// optionText receives the token the user actually typed, such as an alias, or null when
-        /// the option is absent.
+        /// the option is absent. An implicit result (one the parser adds for an omitted option,
+        /// e.g. a flag's false) does not count as specified.
         /// </summary>
         public static bool IsSpecified(this Option option, CliContext context, out string? optionText)
         {
             var result = context.ParseResult.GetResult(option);
             optionText = result?.IdentifierToken?.Value;
-            return (result != null);
+            return (result != null && !result.Implicit);
         }
 
         /// <summary>
@@ -84,6 +90,15 @@ namespace SpecSync.CLI.Infrastructure
             if (!option.IsSpecified(context, out optionText))
                 return false;
             return option.DeprecatedAliases.Contains(optionText);
+        }
+
+        /// <summary>
+        /// Makes the argument optional, so that it may be left out.
+        /// </summary>
+        public static Argument<T> IsOptional<T>(this Argument<T> argument)
+        {
+            argument.Arity = ArgumentArity.ZeroOrOne;
+            return argument;
         }
 
         public static bool IsOmitted(this Option option, CliContext context) => !option.IsSpecified(context);
@@ -99,7 +114,7 @@ namespace SpecSync.CLI.Infrastructure
         /// with 'Jira'. For example, ('Sets X.', 'none', L) gives 'Sets X. See L for details.
         /// [default: none]'.
         /// </summary>
-        public static string GetDescription(string? description, string? defaultValueDescriptor = null,
+        public static string GetDescription(this string? description, string? defaultValueDescriptor = null,
             string? seeAlsoLink = null)
         {
             if (seeAlsoLink != null)

@@ -1,0 +1,11 @@
+/*
+ * Placeholder: filled by the issue that names this command's job.
+ */
+
+namespace SpecSync.Tasks
+{
+    public class PublishTestResultsTask
+    {
+        public CommandResult Execute() => throw new NotSupportedException("Not available yet.");
+    }
+}
