@@ -1,8 +1,6 @@
 /*
  * Placeholder: the connection to the remote test case store, filled by the push issue.
  */
-using SpecSync.Tracing;
-
 namespace SpecSync.Integration
 {
     public interface IRemoteConnection
@@ -12,19 +10,5 @@ namespace SpecSync.Integration
     public interface IRemoteConnectionFactory
     {
         IRemoteConnection OpenRemoteConnection();
-    }
-
-    public interface IPasswordHelper
-    {
-        string ReadPassword(string label);
-    }
-
-    public class ConsolePasswordHelper : IPasswordHelper
-    {
-        public ConsolePasswordHelper(IConsole console)
-        {
-        }
-
-        public string ReadPassword(string label) => throw new NotSupportedException();
     }
 }
