@@ -122,6 +122,12 @@ public class ProjectsTests : IDisposable
             "\n  @new\n  Scenario Outline: Type <who>\n    When typing <who>\n\n    Examples:\n      | who |\n      | Cy  |\n", File.ReadAllText(path));
         var reloaded = Load()[1];
         Assert.Equal((reloaded.Line, reloaded.Name), (outline.Line, outline.Name));
+
+        var created = FeatureFileUpdater.CreateFeatureFile(FileSystem.Instance, Path.Combine(_folder.Path, "new"), "Login", "Type <who>",
+            "PRJ-9", outline.Tags, outline.Steps, outline.Examples);
+        var parsed = Load(sourceFilter: "new/*.feature").Single();
+        Assert.Equal(("login.feature", "PRJ-9", "Cy"), (Path.GetFileName(created).ToLowerInvariant(), parsed.TestCaseLink, parsed.Examples[0].Rows[0][0]));
+        Assert.Equal(("Type <who>", "new", "typing <who>"), (parsed.Name, parsed.Tags.Single(), parsed.Steps.Single().Text));
     }
 
     [Fact]
