@@ -40,6 +40,7 @@ namespace SpecSync.Configuration
         public ToolSettingsConfiguration ToolSettings { get; set; } = new();
         public PublishTestResultsConfiguration PublishTestResults { get; set; } = new();
         public ReLinkConfiguration ReLink { get; set; } = new();
+        public List<SpecSync.Plugins.PluginConfiguration> Plugins { get; set; } = new();
 
         [JsonIgnore] public SpecSyncProduct Product { get; set; } = SpecSyncProduct.Jira;
         /// <summary>The folder the feature files are searched in.</summary>

@@ -9,6 +9,7 @@ using SpecSync.Configuration;
 using SpecSync.Configuration.Wizards;
 using SpecSync.Integration;
 using SpecSync.IO;
+using SpecSync.Plugins;
 using SpecSync.Synchronization.Hashing;
 using SpecSync.Tasks;
 using SpecSync.Telemetry;
@@ -106,7 +107,7 @@ namespace SpecSync.Synchronization
             foreach (var warning in config.Warnings)
                 tracer.TraceWarning(WarningCode.ConfigurationWarning, warning.Message);
 
-            var result = operation();
+            var result = Container.Resolve<PluginLoader>().LoadPlugins() ? operation() : CommandResult.Error;
             if (result == CommandResult.Success && tracer.ErrorCount > 0)
                 result = CommandResult.Error;
             if (result == CommandResult.Success && tracer.WarningCount > 0)
