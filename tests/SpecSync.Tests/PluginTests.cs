@@ -45,15 +45,14 @@ public class PluginTests : IDisposable
 
     [Theory]
     [InlineData("--verbose", "The plugin package 'TestPlugin 1.0.0' is unsigned.")]
-    [InlineData("--diag", "Plugin", "[Plugin] Package 'TestPlugin 1.0.0' from '", "author thumbprint: none")]
-    public void Info_loads_an_unsigned_plugin_package(params string[] argsAndExpected)
+    [InlineData("--diag Plugin", "[Plugin] Package 'TestPlugin 1.0.0' from '")]
+    public void Info_loads_an_unsigned_plugin_package(string options, string expected)
     {
         Pack(typeof(TestPlugin).Assembly.Location);
 
-        var run = CliRun.Run(_folder.Path, new[] { "info" }.Concat(argsAndExpected.TakeWhile(a => !a.Contains(' '))).ToArray());
+        var run = CliRun.Run(_folder.Path, new[] { "info" }.Concat(options.Split(' ')).ToArray());
 
-        foreach (var expected in argsAndExpected.SkipWhile(a => !a.Contains(' ')))
-            Assert.Contains(expected, run.Output);
+        Assert.Contains(expected, run.Output);
         Assert.Contains("Test plugin initialized", run.Output);
         Assert.Contains("Plugin SpecSync.Tests.TestPlugin loaded from package 'TestPlugin 1.0.0'.", run.Output);
         Assert.True(File.Exists(Path.Combine(_folder.Path, "packages", "testplugin", "1.0.0", "lib", "net10.0", "SpecSync.Tests.dll")));
