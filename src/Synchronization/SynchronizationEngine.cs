@@ -97,7 +97,8 @@ namespace SpecSync.Synchronization
         public CommandResult PerformLicenseCheck() => Run("info", () => Container.Resolve<LicenseCheckTask>().Execute());
 
         /// <summary>
-        /// Prints the configuration warnings first. A traced error makes the result Error; a
+        /// Prints the configuration warnings and loads the plugins first (a plugin that cannot be
+        /// loaded ends the command with Error, before its task runs). A traced error makes the result Error; a
         /// warning makes it Warning, or Error with treatWarningsAsErrors.
         /// </summary>
         private CommandResult Run(string commandName, Func<CommandResult> operation)
