@@ -9,6 +9,7 @@ using SpecSync.Configuration;
 using SpecSync.Configuration.Wizards;
 using SpecSync.Integration;
 using SpecSync.IO;
+using SpecSync.Plugins;
 using SpecSync.Synchronization.Hashing;
 using SpecSync.Tasks;
 using SpecSync.Telemetry;
@@ -96,7 +97,8 @@ namespace SpecSync.Synchronization
         public CommandResult PerformLicenseCheck() => Run("info", () => Container.Resolve<LicenseCheckTask>().Execute());
 
         /// <summary>
-        /// Prints the configuration warnings first. A traced error makes the result Error; a
+        /// Prints the configuration warnings and loads the plugins first (a plugin that cannot be
+        /// loaded ends the command with Error, before its task runs). A traced error makes the result Error; a
         /// warning makes it Warning, or Error with treatWarningsAsErrors.
         /// </summary>
         private CommandResult Run(string commandName, Func<CommandResult> operation)
@@ -106,7 +108,7 @@ namespace SpecSync.Synchronization
             foreach (var warning in config.Warnings)
                 tracer.TraceWarning(WarningCode.ConfigurationWarning, warning.Message);
 
-            var result = operation();
+            var result = Container.Resolve<PluginLoader>().LoadPlugins() ? operation() : CommandResult.Error;
             if (result == CommandResult.Success && tracer.ErrorCount > 0)
                 result = CommandResult.Error;
             if (result == CommandResult.Success && tracer.WarningCount > 0)
