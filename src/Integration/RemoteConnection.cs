@@ -1,14 +1,43 @@
 /*
- * Placeholder: the connection to the remote test case store, filled by the push issue.
+ * The connection to the remote test case store. The Jira connector (src/Integration/Jira) implements it.
  */
+using SpecSync.Projects;
+
 namespace SpecSync.Integration
 {
-    public interface IRemoteConnection
+    public class RemoteTestCase
     {
+        public string Key { get; set; } = "";
+        public string Name { get; set; } = "";
+        public List<string> Labels { get; set; } = new();
+        public List<LocalTestCaseStep> Steps { get; set; } = new();
+        public List<LocalTestCaseExamples> Examples { get; set; } = new();
+        // the local hash stored at the last push or pull, and when it was stored
+        public string? SyncHash { get; set; }
+        public DateTimeOffset Updated { get; set; }
+        public DateTimeOffset? LastSynced { get; set; }
+        public bool ChangedSinceSync => LastSynced == null || Updated > LastSynced;
+    }
+
+    public interface IRemoteConnection : IDisposable
+    {
+        string ProjectUrl { get; }
+        string ProjectKey { get; }
+        ITestCaseStore TestCases { get; }
     }
 
     public interface IRemoteConnectionFactory
     {
         IRemoteConnection OpenRemoteConnection();
+    }
+
+    public interface ITestCaseStore
+    {
+        RemoteTestCase? Get(string key);
+        IReadOnlyList<RemoteTestCase> GetAll();
+        string Create(LocalTestCase testCase, string syncHash);
+        void Update(string key, LocalTestCase testCase, string syncHash);
+        void SetSyncHash(string key, string syncHash);
+        IReadOnlyList<(string Source, string Clone)> GetClonePairs(int? cloneOpId);
     }
 }
