@@ -53,6 +53,8 @@ namespace SpecSync.Configuration
         private static string SetValue(SpecSyncConfiguration config, string path, string value)
         {
             var segments = path.Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+            if (segments.Length == 0)
+                throw new SpecSyncConfigurationException($"Unknown configuration setting '{path}' in configuration override.");
             object current = config;
             var resolvedPath = new List<string>();
             for (int i = 0; i < segments.Length; i++)
@@ -88,8 +90,6 @@ namespace SpecSync.Configuration
                 }
                 current = next;
             }
-            if (resolvedPath.Count < segments.Length)
-                throw new SpecSyncConfigurationException($"Unknown configuration setting '{path}' in configuration override.");
             return string.Join("/", resolvedPath);
         }
 

@@ -1,7 +1,7 @@
 /*
  * Loads specsync.json into a SpecSyncConfiguration. Without NoConfigDiscovery a missing file is
- * looked for in the parent folders too. The per-user configuration file adds its known remotes
- * (their credentials are picked up when the remote is resolved). A missing file or bad JSON is a
+ * looked for in the parent folders too. The per-user configuration file adds its known remotes;
+ * the one whose projectUrl matches gives its credentials to a remote that has no user. A missing file or bad JSON is a
  * SpecSyncConfigurationException that names the file.
  */
 using Newtonsoft.Json;
@@ -59,6 +59,13 @@ namespace SpecSync.Configuration
                 var userConfig = new SpecSyncConfiguration();
                 LoadFile(UserConfigFilePath, userConfig);
                 config.KnownRemotes.AddRange(userConfig.KnownRemotes);
+            }
+            var knownRemote = config.KnownRemotes.FirstOrDefault(r => r.ProjectUrl != null && config.Remote.ProjectUrl != null &&
+                string.Equals(r.ProjectUrl.TrimEnd('/'), config.Remote.ProjectUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
+            if (knownRemote != null && config.Remote.User == null)
+            {
+                config.Remote.User = knownRemote.User;
+                config.Remote.Password ??= knownRemote.Password;
             }
 
             config.BaseFolder = options.HasFlag(SpecSyncConfigurationLoadingOptions.BaseFolderIsConfigFolder)

@@ -73,6 +73,7 @@ public class PluginTests : IDisposable
 
         var run = CliRun.Run(_folder.Path, "info", "--verbose");
 
+        Assert.Equal((int)CommandResult.Warning, run.ExitCode);
         Assert.Contains("WARNING: The NuGet package signature cannot be validated. Errors: ", run.Output);
         Assert.Contains("The plugin package 'TestPlugin 1.0.0' is signed, but without a validated author signature.", run.Output);
         Assert.Contains("Test plugin initialized", run.Output);
