@@ -10,6 +10,7 @@ namespace SpecSync.Integration
         public string Key { get; set; } = "";
         public string Name { get; set; } = "";
         public List<string> Labels { get; set; } = new();
+        public List<LocalTestCaseStep> BackgroundSteps { get; set; } = new();
         public List<LocalTestCaseStep> Steps { get; set; } = new();
         public List<LocalTestCaseExamples> Examples { get; set; } = new();
         // the local hash stored at the last push or pull, and when it was stored

@@ -1,5 +1,5 @@
 /*
- * Placeholder: registers the Jira services, filled by the push issue.
+ * Registers the Jira services: the connector factory behind IRemoteConnectionFactory.
  */
 using BoDi;
 
@@ -9,6 +9,7 @@ namespace SpecSync.Integration.Jira
     {
         public static void RegisterServices(IObjectContainer container)
         {
+            container.RegisterTypeAs<JiraConnectorFactory, IRemoteConnectionFactory>();
         }
     }
 }
