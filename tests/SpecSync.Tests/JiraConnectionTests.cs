@@ -41,6 +41,20 @@ public class JiraConnectionTests : IDisposable
     }
 
     [Fact]
+    public void User_that_is_a_personal_access_token_is_sent_as_bearer_token()
+    {
+        var token = "MDM0MjM5NDc2MDxiqx4+sMRjFTNaW1jPvN8n3ONe";
+        using var server = JiraServerApp.Start("http://127.0.0.1:0", new JiraServerOptions { Pat = token });
+        _folder.Write("specsync.json", $$"""{ "remote": { "projectUrl": "{{JiraServerApp.GetAddress(server)}}/PRJ" } }""");
+        _folder.Write("a.feature", "Feature: F\n\nScenario: S\n  Given a step\n");
+
+        var run = CliRun.Run(_folder.Path, "push", "--user", token);
+
+        Assert.Equal(0, run.ExitCode);
+        Assert.Single(JiraServerApp.GetState(server).Issues);
+    }
+
+    [Fact]
     public async Task Unreachable_server_is_an_error()
     {
         var address = JiraServerApp.GetAddress(_server);
