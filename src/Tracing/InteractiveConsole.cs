@@ -1,5 +1,8 @@
 /*
- * Placeholder: the interactive console of the init wizard, filled by the init issue.
+ * The interactive console of the init wizard: prints lines (with highlight and indent) and asks
+ * questions, repeating a question until the answer is valid. Questions need a user at a terminal:
+ * with redirected input or output they throw UserInteractiveSessionRequiredException, and the end
+ * of the input throws UserInputCancelledException.
  */
 namespace SpecSync.Tracing
 {
@@ -15,16 +18,104 @@ namespace SpecSync.Tracing
 
     public class InteractiveConsole : IConsole
     {
+        private readonly ITraceListener _listener;
+        private readonly TextReader? _input;
+        private readonly TextWriter? _output;
+
         public InteractiveConsole(ITraceListener? listener)
         {
+            _listener = listener ?? new ConsoleTraceListener(null);
+            UserInteractive = Environment.UserInteractive && !Console.IsInputRedirected && !Console.IsOutputRedirected;
         }
 
-        public bool UserInteractive => throw new NotSupportedException();
-        public void WriteLine(string text, TraceHighlight highlight = TraceHighlight.Normal, int indent = 0) => throw new NotSupportedException();
-        public void WriteBulletPoint(string text, TraceHighlight highlight = TraceHighlight.Normal, int indent = 0) => throw new NotSupportedException();
-        public string ReadValue(string label, string? defaultValue = null, Func<string, string?>? validator = null) => throw new NotSupportedException();
-        public bool YesNoQuestion(string question, bool defaultValue) => throw new NotSupportedException();
-        public T ChooseFromEnumQuestion<T>(string label, T defaultValue) where T : struct, Enum => throw new NotSupportedException();
+        /// <summary>
+        /// A console over the given reader and writer instead of the process console (not used by
+        /// the container, which only sees public constructors).
+        /// </summary>
+        internal InteractiveConsole(TextReader input, TextWriter output)
+        {
+            _input = input;
+            _output = output;
+            _listener = new ConsoleTraceListener(output);
+            UserInteractive = true;
+        }
+
+        public bool UserInteractive { get; }
+
+        /// <summary>
+        /// True when the answers are typed at the process console, so keys can be read one by one.
+        /// </summary>
+        internal bool ReadsTerminal => _input == null && UserInteractive;
+
+        public void WriteLine(string text, TraceHighlight highlight = TraceHighlight.Normal, int indent = 0) =>
+            _listener.WriteLine(new string(' ', indent * 2) + text, highlight);
+
+        public void WriteBulletPoint(string text, TraceHighlight highlight = TraceHighlight.Normal, int indent = 0) =>
+            WriteLine("* " + text, highlight, indent);
+
+        /// <summary>
+        /// An empty answer takes the default; without a default the question is asked again. A
+        /// validator returns null for a valid value, otherwise the message shown before asking again.
+        /// </summary>
+        public string ReadValue(string label, string? defaultValue = null, Func<string, string?>? validator = null)
+        {
+            while (true)
+            {
+                Write(defaultValue == null ? $"{label}: " : $"{label} [{defaultValue}]: ");
+                var value = ReadLine().Trim();
+                if (value.Length == 0)
+                {
+                    if (defaultValue == null)
+                        continue;
+                    value = defaultValue;
+                }
+
+                var error = validator?.Invoke(value);
+                if (error == null)
+                    return value;
+                WriteLine(error, TraceHighlight.Failure, 1);
+            }
+        }
+
+        public bool YesNoQuestion(string question, bool defaultValue)
+        {
+            while (true)
+            {
+                Write($"{question}? {(defaultValue ? "[Y/n]" : "[y/N]")}: ");
+                switch (ReadLine().Trim().ToLowerInvariant())
+                {
+                    case "": return defaultValue;
+                    case "y" or "yes": return true;
+                    case "n" or "no": return false;
+                }
+                WriteLine("Please answer 'y' or 'n'.", TraceHighlight.Failure, 1);
+            }
+        }
+
+        /// <summary>
+        /// The answer is the name of a value, in any casing.
+        /// </summary>
+        public T ChooseFromEnumQuestion<T>(string label, T defaultValue) where T : struct, Enum
+        {
+            var names = Enum.GetNames<T>();
+            var answer = ReadValue(label, defaultValue.ToString(), value =>
+                names.Any(n => n.Equals(value, StringComparison.OrdinalIgnoreCase)) ? null : "Please choose one of: " + string.Join(", ", names));
+            return Enum.Parse<T>(names.First(n => n.Equals(answer, StringComparison.OrdinalIgnoreCase)));
+        }
+
+        internal void Write(string text)
+        {
+            var output = _output ?? Console.Out;
+            output.Write(text);
+            output.Flush();
+        }
+
+        internal string ReadLine()
+        {
+            if (!UserInteractive)
+                throw new UserInteractiveSessionRequiredException();
+            return (_input ?? Console.In).ReadLine() ?? throw new UserInputCancelledException();
+        }
     }
 
     public class UserInteractiveSessionRequiredException : Exception
