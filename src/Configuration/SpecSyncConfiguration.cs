@@ -184,7 +184,8 @@ namespace SpecSync.Configuration
         DeprecatedTagFilterAlias,
         DeprecatedTestResultFileOption,
         DeprecatedTestResultFileFormatOption,
-        DeprecatedAttachedFilesOption
+        DeprecatedAttachedFilesOption,
+        DeprecatedSetting
     }
 
     public class ConfigurationWarning

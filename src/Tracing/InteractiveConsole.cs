@@ -1,9 +1,11 @@
 /*
  * The interactive console of the init wizard: prints lines (with highlight and indent) and asks
  * questions, repeating a question until the answer is valid. Questions need a user at a terminal:
- * with redirected input or output they throw UserInteractiveSessionRequiredException, and the end
- * of the input throws UserInputCancelledException.
+ * with redirected input or output they throw UserInteractiveSessionRequiredException, and ^C or the
+ * end of the input throws UserInputCancelledException.
  */
+using System.Text;
+
 namespace SpecSync.Tracing
 {
     public interface IConsole
@@ -41,11 +43,6 @@ namespace SpecSync.Tracing
         }
 
         public bool UserInteractive { get; }
-
-        /// <summary>
-        /// True when the answers are typed at the process console, so keys can be read one by one.
-        /// </summary>
-        internal bool ReadsTerminal => _input == null && UserInteractive;
 
         public void WriteLine(string text, TraceHighlight highlight = TraceHighlight.Normal, int indent = 0) =>
             _listener.WriteLine(new string(' ', indent * 2) + text, highlight);
@@ -103,18 +100,54 @@ namespace SpecSync.Tracing
             return Enum.Parse<T>(names.First(n => n.Equals(answer, StringComparison.OrdinalIgnoreCase)));
         }
 
+        /// <summary>
+        /// Writes a question, so it needs a user at a terminal (ReadLine is called after it).
+        /// </summary>
         internal void Write(string text)
         {
+            if (!UserInteractive)
+                throw new UserInteractiveSessionRequiredException();
             var output = _output ?? Console.Out;
             output.Write(text);
             output.Flush();
         }
 
-        internal string ReadLine()
+        /// <summary>
+        /// At a terminal the keys are read one by one (echoed only when asked), so that ^C cancels
+        /// the question instead of ending the process; ^D or ^Z, like the end of the input, cancel too.
+        /// </summary>
+        internal string ReadLine(bool echo = true)
         {
-            if (!UserInteractive)
-                throw new UserInteractiveSessionRequiredException();
-            return (_input ?? Console.In).ReadLine() ?? throw new UserInputCancelledException();
+            if (_input != null)
+                return _input.ReadLine() ?? throw new UserInputCancelledException();
+
+            var treatControlCAsInput = Console.TreatControlCAsInput;
+            Console.TreatControlCAsInput = true;
+            try
+            {
+                var line = new StringBuilder();
+                for (var key = Console.ReadKey(intercept: true); key.Key != ConsoleKey.Enter; key = Console.ReadKey(intercept: true))
+                {
+                    if (key.KeyChar is '\x03' or '\x04' or '\x1a')
+                        throw new UserInputCancelledException();
+                    if (key.Key == ConsoleKey.Backspace && line.Length > 0)
+                    {
+                        line.Length--;
+                        if (echo) Console.Write("\b \b");
+                    }
+                    else if (!char.IsControl(key.KeyChar))
+                    {
+                        line.Append(key.KeyChar);
+                        if (echo) Console.Write(key.KeyChar);
+                    }
+                }
+                return line.ToString();
+            }
+            finally
+            {
+                Console.WriteLine();
+                Console.TreatControlCAsInput = treatControlCAsInput;
+            }
         }
     }
 
