@@ -1,3 +1,5 @@
+using JiraServer;
+using Microsoft.AspNetCore.Builder;
 using SpecSync.CLI;
 using SpecSync.Configuration;
 using SpecSync.Synchronization;
@@ -26,16 +28,45 @@ public class InitUpgradeTests : IDisposable
     private CliRun Init(params string[] answers) => CliRun.Run(new AnsweringCliHandler(answers), _folder.Path, "init");
 
     [Fact]
-    public void Init_typed_through_writes_the_config_file()
+    public void Init_typed_through_with_a_connection_check_writes_the_config_file_that_push_works_with()
     {
-        var run = Init("http://127.0.0.1:9/", "PRJ", "n", "JiraTcmCustomization", "", "Steps", "y");
+        var server = JiraServerApp.Start("http://127.0.0.1:0");
+        var home = Environment.GetEnvironmentVariable("HOME");
+        Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(_folder.Path, "home")).FullName);
+        try
+        {
+            var run = Init(JiraServerApp.GetAddress(server), "PRJ", "y", "admin", "admin-token", "y", "JiraTcmCustomization", "Test Case", "Test Case Steps", "y");
 
-        Assert.Contains("Config file saved.", run.Output);
-        var config = new SpecSyncConfigurationLoader().Load(Path.Combine(_folder.Path, "specsync.json"), SpecSyncConfigurationLoadingOptions.NoConfigDiscovery);
-        Assert.Equal("http://127.0.0.1:9/PRJ", config.Remote.ProjectUrl);
-        Assert.Equal(JiraTcmSolution.JiraTcmCustomization, config.Jira!.TcmSolution);
-        Assert.Equal("Test Case", config.Jira.TestCaseIssueType.Name);
-        Assert.Equal("Steps", config.Jira.CustomStepsField.Field.Name);
+            Assert.Contains("Connection was successful.", run.Output);
+            Assert.Contains("Config file saved.", run.Output);
+            var config = new SpecSyncConfigurationLoader().Load(Path.Combine(_folder.Path, "specsync.json"), SpecSyncConfigurationLoadingOptions.NoConfigDiscovery);
+            Assert.Equal(JiraServerApp.GetAddress(server) + "/PRJ", config.Remote.ProjectUrl);
+            Assert.Null(config.Remote.User);
+            Assert.Equal(JiraTcmSolution.JiraTcmCustomization, config.Jira!.TcmSolution);
+            Assert.Equal("Test Case Steps", config.Jira.CustomStepsField.Field.Name);
+            Assert.Equal("admin", Assert.Single(config.KnownRemotes).User);
+
+            _folder.Write("a.feature", "Feature: F\n\nScenario: S\n  Given a step\n");
+            Assert.Equal(0, CliRun.Run(_folder.Path, "push", "--password", "admin-token").ExitCode);
+            Assert.Single(JiraServerApp.GetState(server).Issues);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("HOME", home);
+            ((IDisposable)server).Dispose();
+        }
+    }
+
+    [Fact]
+    public void Init_with_a_wrong_password_prints_the_connection_error_and_cancels()
+    {
+        using var server = (IDisposable)JiraServerApp.Start("http://127.0.0.1:0");
+
+        var run = Init(JiraServerApp.GetAddress((WebApplication)server), "PRJ", "y", "admin", "wrong");
+
+        Assert.Contains("refused the login of user 'admin'", run.Output);
+        Assert.EndsWith("Cancelled." + Environment.NewLine, run.Output);
+        Assert.False(File.Exists(Path.Combine(_folder.Path, "specsync.json")));
     }
 
     [Fact]
