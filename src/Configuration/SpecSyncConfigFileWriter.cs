@@ -57,7 +57,7 @@ namespace SpecSync.Configuration
         /// </summary>
         public void SetConfigValue(string path, string value)
         {
-            JContainer current = _content;
+            var current = _content;
             var segments = path.Split('/');
             for (var i = 0; i < segments.Length; i++)
             {
@@ -65,17 +65,16 @@ namespace SpecSync.Configuration
                 var segment = segments[i];
                 var listIndex = segment.IndexOf('[');
                 var name = listIndex < 0 ? segment : segment.Substring(0, listIndex);
-                var parent = (JObject)current;
                 if (listIndex < 0)
                 {
                     if (isLast)
-                        parent[name] = value;
+                        current[name] = value;
                     else
-                        current = parent[name] as JObject ?? (JObject)(parent[name] = new JObject());
+                        current = current[name] as JObject ?? (JObject)(current[name] = new JObject());
                     continue;
                 }
 
-                var list = parent[name] as JArray ?? (JArray)(parent[name] = new JArray());
+                var list = current[name] as JArray ?? (JArray)(current[name] = new JArray());
                 if (segment.EndsWith("[]"))
                     list.Add(isLast ? new JValue(value) : new JObject());
                 else if (!segment.EndsWith("[^1]") || list.Count == 0)
