@@ -1,5 +1,7 @@
 /*
- * Placeholder: reads a password from the console without echo, filled by the init issue.
+ * Reads a password from the console without echo (key by key at a terminal, see
+ * InteractiveConsole.ReadLine), or as a line from the console's reader when it does not read the
+ * terminal.
  */
 using SpecSync.Tracing;
 
@@ -12,10 +14,20 @@ namespace SpecSync.Integration
 
     public class ConsolePasswordHelper : IPasswordHelper
     {
+        private readonly IConsole _console;
+
         public ConsolePasswordHelper(IConsole console)
         {
+            _console = console;
         }
 
-        public string ReadPassword(string label) => throw new NotSupportedException();
+        public string ReadPassword(string label)
+        {
+            if (_console is not InteractiveConsole console)
+                return _console.ReadValue(label);
+
+            console.Write(label + ": ");
+            return console.ReadLine(echo: false);
+        }
     }
 }
