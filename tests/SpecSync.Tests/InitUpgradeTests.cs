@@ -41,7 +41,7 @@ public class InitUpgradeTests : IDisposable
             Assert.Contains("Config file saved.", run.Output);
             var config = new SpecSyncConfigurationLoader().Load(Path.Combine(_folder.Path, "specsync.json"), SpecSyncConfigurationLoadingOptions.NoConfigDiscovery);
             Assert.Equal(JiraServerApp.GetAddress(server) + "/PRJ", config.Remote.ProjectUrl);
-            Assert.Null(config.Remote.User);
+            Assert.DoesNotContain("\"user\"", _folder.Read("specsync.json"));
             Assert.Equal(JiraTcmSolution.JiraTcmCustomization, config.Jira!.TcmSolution);
             Assert.Equal("Test Case Steps", config.Jira.CustomStepsField.Field.Name);
             Assert.Equal("admin", Assert.Single(config.KnownRemotes).User);
