@@ -79,6 +79,7 @@ public static class JiraServerApp
             await next();
         });
         JiraRestEndpoints.Map(app);
+        ZephyrScaleEndpoints.Map(app);
 
         if (!quiet)
             app.Lifetime.ApplicationStarted.Register(() =>
