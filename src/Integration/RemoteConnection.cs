@@ -24,6 +24,8 @@ namespace SpecSync.Integration
         string ProjectUrl { get; }
         string ProjectKey { get; }
         ITestCaseStore TestCases { get; }
+        /// <summary>Where test results are published; null when the TCM solution has no test runs.</summary>
+        ITestRunStore? TestRuns => TestCases as ITestRunStore;
     }
 
     public interface IRemoteConnectionFactory
@@ -39,5 +41,17 @@ namespace SpecSync.Integration
         void Update(string key, LocalTestCase testCase, string syncHash);
         void SetSyncHash(string key, string syncHash);
         IReadOnlyList<(string Source, string Clone)> GetClonePairs(int? cloneOpId);
+    }
+
+    /// <summary>One result per linked test case, published to a test run.</summary>
+    public record RemoteTestResult(string TestCaseKey, SpecSync.PublishTestResults.TestOutcome Outcome, TimeSpan Duration, string? ErrorMessage);
+
+    public interface ITestRunStore
+    {
+        /// <summary>Creates a test run from the run settings (name, ...) and returns its key.</summary>
+        string CreateTestRun(IReadOnlyDictionary<string, string> runSettings);
+        /// <summary>Records the results with the result settings (comment, ...).</summary>
+        void AddResults(string runKey, IReadOnlyList<RemoteTestResult> results, IReadOnlyDictionary<string, string> resultSettings);
+        void AttachFile(string runKey, string fileName, byte[] content);
     }
 }
