@@ -202,18 +202,20 @@ public static class ZephyrScaleEndpoints
             }
         });
 
-        api.MapPost("/testrun/{key}/attachments", async (string key, HttpRequest request) =>
+        // The file comes as {"filename": ..., "content": base64}.
+        api.MapPost("/testrun/{key}/attachments", (string key, JsonObject body) =>
         {
-            if (!request.HasFormContentType || (await request.ReadFormAsync()).Files.GetFile("file") is not { } file)
-                return Error("A multipart 'file' is required.");
-            using var content = new MemoryStream();
-            await file.CopyToAsync(content);
+            byte[] content;
+            try { content = Convert.FromBase64String((string?)body["content"] ?? ""); }
+            catch (FormatException) { return Error("The attachment content must be base64."); }
+            if (string.IsNullOrWhiteSpace((string?)body["filename"]))
+                return Error("The attachment file name is required.");
             lock (jira.Lock)
             {
                 var cycle = state.FindTestCycle(key);
                 if (cycle == null)
                     return Error($"Test cycle '{key}' was not found.", 404);
-                var attachment = new ZephyrAttachment(state.NextId(), file.FileName, content.ToArray());
+                var attachment = new ZephyrAttachment(state.NextId(), (string)body["filename"]!, content);
                 cycle.Attachments.Add(attachment);
                 return Results.Json(new JsonObject { ["id"] = attachment.Id }, statusCode: 201);
             }

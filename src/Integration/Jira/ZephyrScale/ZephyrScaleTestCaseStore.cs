@@ -102,15 +102,15 @@ namespace SpecSync.Integration.Jira.ZephyrScale
                 ["status"] = r.Outcome switch { TestOutcome.Passed => "Pass", TestOutcome.Failed => "Fail", _ => "Not Executed" },
                 ["executionTime"] = (long)r.Duration.TotalMilliseconds,
                 ["environment"] = resultSettings.GetValueOrDefault("environment"),
-                ["comment"] = string.Join("\n", new[] { comment, r.ErrorMessage }.Where(c => !string.IsNullOrWhiteSpace(c)))
+                ["comment"] = comment == null || r.ErrorMessage == null ? comment ?? r.ErrorMessage : comment + "\n" + r.ErrorMessage
             }).ToArray());
             Send(HttpMethod.Post, $"testrun/{Uri.EscapeDataString(runKey)}/testresults", body);
         }
 
         public void AttachFile(string runKey, string fileName, byte[] content)
         {
-            var form = new MultipartFormDataContent { { new ByteArrayContent(content), "file", fileName } };
-            Send(new HttpRequestMessage(HttpMethod.Post, ApiPath + $"testrun/{Uri.EscapeDataString(runKey)}/attachments") { Content = form }, false);
+            Send(HttpMethod.Post, $"testrun/{Uri.EscapeDataString(runKey)}/attachments",
+                new JsonObject { ["filename"] = fileName, ["content"] = Convert.ToBase64String(content) });
         }
 
         private void StoreSyncHash(string key, string syncHash, string? updatedOn) =>
