@@ -80,6 +80,7 @@ namespace SpecSync.Integration.Jira
         public ITestCaseStore TestCases => _testCases ??= _jiraConfiguration.TcmSolution switch
         {
             JiraTcmSolution.JiraTcmCustomization => new JiraTcmTestCaseStore(Client, ProjectKey, _jiraConfiguration),
+            JiraTcmSolution.ZephyrScale => new ZephyrScale.ZephyrScaleTestCaseStore(Client, ProjectKey),
             var solution => throw new SpecSyncConfigurationException($"The TCM solution '{solution}' (jira/tcmSolution) is not supported; use '{JiraTcmSolution.JiraTcmCustomization}'.")
         };
 

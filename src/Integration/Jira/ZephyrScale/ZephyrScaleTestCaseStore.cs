@@ -1,13 +1,11 @@
 /*
  * The Zephyr Scale TCM solution: test cases are the Zephyr Scale test cases of the project (name,
  * labels, steps, and the examples as test parameters), and test results are published to Zephyr
- * Scale test cycles, through the app's REST API (/rest/atm/1.0) on the Jira server. The sync hash
+ * Scale test cycles, through the app's REST API (/rest/atm/1.0) on the Jira server. A step is one
+ * step of the steps text (JiraStepsText), a background step marked 'Background: '. The sync hash
  * is kept in a test case property with the 'updatedOn' time it was stored at.
  */
 using System.Globalization;
-using System.Net;
-using System.Net.Http.Headers;
-using System.Text;
 using System.Text.Json.Nodes;
 using SpecSync.Projects;
 using SpecSync.PublishTestResults;
@@ -16,18 +14,19 @@ namespace SpecSync.Integration.Jira.ZephyrScale
 {
     public class ZephyrScaleTestCaseStore : ITestCaseStore, ITestRunStore
     {
-        public const string ApiPath = "rest/atm/1.0/";
+        /// <summary>Relative to the Jira REST API address (/rest/api/2/).</summary>
+        public const string ApiPath = "../../atm/1.0/";
         private const string SyncHashProperty = "syncHash";
+        private const string BackgroundPrefix = "Background: ";
         private static readonly string[] TestRunSettingNames = ["name", "description", "iteration", "version", "folder"];
         private static readonly string[] TestResultSettingNames = ["comment", "environment"];
 
-        private readonly HttpClient _httpClient;
+        private readonly JiraRestClient _client;
         private readonly string _projectKey;
 
-        /// <param name="httpClient">Authenticated, with the Jira server address as its base address.</param>
-        public ZephyrScaleTestCaseStore(HttpClient httpClient, string projectKey)
+        public ZephyrScaleTestCaseStore(JiraRestClient client, string projectKey)
         {
-            _httpClient = httpClient;
+            _client = client;
             _projectKey = projectKey;
         }
 
@@ -118,36 +117,7 @@ namespace SpecSync.Integration.Jira.ZephyrScale
                 new JsonObject { ["hash"] = syncHash, ["synced"] = updatedOn });
 
         private JsonNode? Send(HttpMethod method, string path, JsonNode? body, bool allowNotFound = false) =>
-            Send(new HttpRequestMessage(method, ApiPath + path)
-            {
-                Content = body == null ? null : new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")
-            }, allowNotFound);
-
-        private JsonNode? Send(HttpRequestMessage request, bool allowNotFound)
-        {
-            request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-            HttpResponseMessage response;
-            string content;
-            try
-            {
-                response = _httpClient.Send(request);
-                content = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
-            }
-            catch (HttpRequestException ex)
-            {
-                throw new SpecSyncException($"Unable to reach the Zephyr Scale API of the Jira server: {ex.Message}", ex);
-            }
-            if (allowNotFound && response.StatusCode == HttpStatusCode.NotFound)
-                return null;
-            if (!response.IsSuccessStatusCode)
-            {
-                string? message = null;
-                try { message = string.Join(" ", JsonNode.Parse(content)?["errorMessages"]?.AsArray().Select(m => (string?)m) ?? []); }
-                catch (System.Text.Json.JsonException) { }
-                throw new SpecSyncException($"Zephyr Scale request '{request.Method} {request.RequestUri}' failed ({(int)response.StatusCode} {response.ReasonPhrase}): {(string.IsNullOrWhiteSpace(message) ? content : message)}");
-            }
-            return content.Length == 0 ? null : JsonNode.Parse(content);
-        }
+            _client.Send(method, ApiPath + path, body, allowNotFound);
 
         private static JsonObject ToTestCaseJson(LocalTestCase testCase)
         {
@@ -156,15 +126,12 @@ namespace SpecSync.Integration.Jira.ZephyrScale
             return new JsonObject
             {
                 ["name"] = testCase.Name,
-                ["labels"] = new JsonArray(testCase.Tags.Select(t => (JsonNode)t.Replace(' ', '_')).ToArray()),
+                ["labels"] = new JsonArray(testCase.Tags.Select(t => (JsonNode)t).ToArray()),
                 ["testScript"] = new JsonObject
                 {
                     ["type"] = "STEP_BY_STEP",
-                    ["steps"] = new JsonArray(testCase.Steps.Select(s => (JsonNode)new JsonObject
-                    {
-                        ["description"] = s.Keyword + " " + s.Text,
-                        ["testData"] = s.DocString ?? (s.DataTable == null ? null : string.Join("\n", s.DataTable.Select(r => "| " + string.Join(" | ", r) + " |")))
-                    }).ToArray())
+                    ["steps"] = new JsonArray(testCase.BackgroundSteps.Select(s => BackgroundPrefix + FormatStep(s)).Concat(testCase.Steps.Select(FormatStep))
+                        .Select(d => (JsonNode)new JsonObject { ["description"] = d }).ToArray())
                 },
                 ["parameters"] = examples.Count == 0 ? null : new JsonObject
                 {
@@ -180,12 +147,14 @@ namespace SpecSync.Integration.Jira.ZephyrScale
             var parameters = json["parameters"] as JsonObject;
             var header = parameters?["variables"]?.AsArray().Select(v => (string)v!["name"]!).ToList() ?? new List<string>();
             var syncHash = json["properties"]?[SyncHashProperty];
+            var steps = json["testScript"]?["steps"]?.AsArray().Select(s => (string?)s!["description"] ?? "").ToList() ?? new List<string>();
             return new RemoteTestCase
             {
                 Key = (string)json["key"]!,
                 Name = (string?)json["name"] ?? "",
                 Labels = json["labels"]?.AsArray().Select(l => (string)l!).ToList() ?? new List<string>(),
-                Steps = json["testScript"]?["steps"]?.AsArray().Select(s => ToStep((JsonObject)s!)).ToList() ?? new List<LocalTestCaseStep>(),
+                BackgroundSteps = steps.Where(d => d.StartsWith(BackgroundPrefix)).Select(d => ParseStep(d.Substring(BackgroundPrefix.Length))).ToList(),
+                Steps = steps.Where(d => !d.StartsWith(BackgroundPrefix)).Select(ParseStep).ToList(),
                 Examples = parameters == null ? new List<LocalTestCaseExamples>() :
                 [
                     new LocalTestCaseExamples
@@ -200,22 +169,11 @@ namespace SpecSync.Integration.Jira.ZephyrScale
             };
         }
 
-        private static LocalTestCaseStep ToStep(JsonObject step)
-        {
-            var description = ((string?)step["description"] ?? "").Trim();
-            int space = description.IndexOf(' ');
-            var testData = (string?)step["testData"];
-            var table = testData?.TrimStart().StartsWith('|') == true
-                ? testData.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(r => r.Trim().Trim('|').Split('|').Select(c => c.Trim()).ToList()).ToList()
-                : null;
-            return new LocalTestCaseStep
-            {
-                Keyword = space < 0 ? "*" : description.Substring(0, space),
-                Text = space < 0 ? description : description.Substring(space + 1),
-                DocString = table == null ? testData : null,
-                DataTable = table
-            };
-        }
+        /// <summary>One step in the readable form of the steps text, with its table or doc string.</summary>
+        private static string FormatStep(LocalTestCaseStep step) => JiraStepsText.Format([], [step], []);
+
+        private static LocalTestCaseStep ParseStep(string description) =>
+            JiraStepsText.Parse(description).Steps.FirstOrDefault() ?? new LocalTestCaseStep { Keyword = "*" };
 
         private static DateTimeOffset? ParseTimestamp(string? value) =>
             DateTimeOffset.TryParseExact(value, "yyyy-MM-dd'T'HH:mm:ss.fffzzz", CultureInfo.InvariantCulture, DateTimeStyles.None, out var result)
