@@ -96,8 +96,8 @@ public class PublishTests : IDisposable
     [Fact]
     public void Run_and_result_settings_and_attached_files_land_on_the_test_cycle()
     {
-        SetRunSettings("\"testRunSettings\": {\"iteration\": \"Iteration 1\"}, \"testResultSettings\": {\"environment\": \"Chrome\"}");
-        var run = Publish("-r", "results.xml", "--runName", "Run 1", "--runComment", "nightly build", "--testResultComment", "checked", "--attachFile", "a.log");
+        var run = Publish("-r", "results.xml", "--runName", "Run 1", "--runComment", "nightly build", "--testResultComment", "checked", "--attachFile", "a.log",
+            "--testRunSetting", "iteration=Iteration 1", "--testResultSetting", "environment=Chrome");
 
         Assert.Equal((int)CommandResult.Warning, run.ExitCode);
         var cycle = Assert.Single(Zephyr.TestCycles);
