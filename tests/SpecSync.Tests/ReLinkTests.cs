@@ -64,7 +64,10 @@ public class ReLinkTests : IDisposable
     [Fact]
     public void Re_link_moves_the_links_to_the_clones_and_then_finds_nothing_to_re_link()
     {
-        var clones = Links().Select(Clone).ToArray();
+        var keys = Links();
+        var clones = keys.Select(Clone).ToArray();
+        Assert.Contains("Re-linked 2 scenario(s)", Run("re-link", "--dryRun").Output);
+        Assert.Equal(keys, Links());
 
         var reLink = Run("re-link");
 
@@ -75,7 +78,7 @@ public class ReLinkTests : IDisposable
     }
 
     [Fact]
-    public void Clones_file_adds_pairs_and_a_file_without_target_column_is_an_error_naming_it()
+    public void Clones_file_adds_pairs_and_a_file_without_target_column_or_missing_is_an_error_naming_it()
     {
         var keys = Links();
         _folder.Write("clones.csv", $"id,target,source\n1,NEW-1,{keys[0]}\n2,NEW-2,{keys[1]}\n");
@@ -90,6 +93,7 @@ public class ReLinkTests : IDisposable
 
         Assert.NotEqual(0, bad.ExitCode);
         Assert.Contains("bad.csv", bad.Error);
+        Assert.Contains("missing.csv", Run("re-link", "--workItemClonesFile", "missing.csv").Error);
         Assert.Equal(new[] { "NEW-1", "NEW-2" }, Links());
     }
 }
