@@ -6,6 +6,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using JiraServer;
+using Microsoft.AspNetCore.Builder;
 
 namespace SpecSync.Tests;
 
