@@ -87,7 +87,8 @@ namespace SpecSync.Tasks
                         continue;
                     }
 
-                    var tags = remote.Labels.Except(local.FeatureTags, StringComparer.OrdinalIgnoreCase).ToList();
+                    // push writes the scenario's own tags as labels, so the labels are its tags as they are
+                    var tags = remote.Labels;
                     var examples = local.IsOutline && remote.Examples is { Count: > 0 } ? remote.Examples : null;
                     _tracer.Log($"{label}: updating scenario '{local.Name}'" + (dryRun ? " (dry run)" : ""));
                     if (!dryRun)
