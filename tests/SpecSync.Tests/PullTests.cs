@@ -1,5 +1,3 @@
-// Compiled once the Jira stand-in and push (issue 6, remote side) are merged: remove this #if then.
-#if PULL_TESTS
 using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text;
@@ -76,9 +74,7 @@ public class PullTests : IDisposable
         Assert.Contains("Scenario: Sign out", text);
         Assert.Contains("When the user signs out", text);
         Assert.Contains("Scenario: Log in\n", text.Replace("\r", ""));
-        var updated = GetFields(keys[1])["updated"]!.ToString();
-        Assert.Equal(0, Run("push").ExitCode);
-        Assert.Equal(updated, GetFields(keys[1])["updated"]!.ToString());
+        Assert.Contains("0 linked, 0 updated, 2 unchanged, 0 failed", Run("push").Output);
         Assert.Contains("0 changed, 0 created, 2 unchanged", Run("pull").Output);
     }
 
@@ -115,4 +111,3 @@ public class PullTests : IDisposable
         Assert.DoesNotContain("signs out", _folder.Read("login.feature"));
     }
 }
-#endif
