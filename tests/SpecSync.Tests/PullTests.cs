@@ -110,4 +110,20 @@ public class PullTests : IDisposable
         Assert.Contains("Then the start page is shown", _folder.Read("login.feature"));
         Assert.DoesNotContain("signs out", _folder.Read("login.feature"));
     }
+
+    [Theory]
+    [InlineData("--dryRun")]
+    [InlineData("--disableLocalChanges")]
+    public void Dry_run_and_disabled_local_changes_change_no_file_and_store_no_sync_hash(string option)
+    {
+        var keys = PushAndGetKeys();
+        EditIssue(keys[1], "Sign out", "logs out", "signs out");
+        var before = _folder.Read("login.feature");
+
+        Assert.Equal(0, Run("pull", option).ExitCode);
+
+        Assert.Equal(before, _folder.Read("login.feature"));
+        Assert.Contains("1 changed, 0 created, 1 unchanged", Run("pull").Output);
+        Assert.Contains("Scenario: Sign out", _folder.Read("login.feature"));
+    }
 }
