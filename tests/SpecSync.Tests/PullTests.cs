@@ -126,4 +126,17 @@ public class PullTests : IDisposable
         Assert.Contains("1 changed, 0 created, 1 unchanged", Run("pull").Output);
         Assert.Contains("Scenario: Sign out", _folder.Read("login.feature"));
     }
+
+    [Fact]
+    public void Force_pulls_unchanged_test_cases_but_keeps_locally_changed_ones()
+    {
+        PushAndGetKeys();
+        _folder.Write("login.feature", _folder.Read("login.feature").Replace("the login page", "the start page"));
+
+        var pull = Run("pull", "--force");
+
+        Assert.Equal(0, pull.ExitCode);
+        Assert.Contains("1 changed, 0 created, 1 unchanged", pull.Output);
+        Assert.Contains("Then the start page is shown", _folder.Read("login.feature"));
+    }
 }
