@@ -132,10 +132,11 @@ namespace SpecSync.Integration.Jira
                 var key = (string)issue["key"]!;
                 foreach (var link in issue["fields"]?["issuelinks"] as JsonArray ?? new JsonArray())
                 {
-                    if (!string.Equals((string?)link?["type"]?["name"], "Cloners", StringComparison.OrdinalIgnoreCase))
+                    // only a test case of this project that clones another issue is a clone
+                    if (!string.Equals((string?)link?["type"]?["name"], "Cloners", StringComparison.OrdinalIgnoreCase)
+                        || link!["outwardIssue"] is not { } source)
                         continue;
-                    var pair = link!["outwardIssue"] is { } source ? ((string)source["key"]!, key)
-                        : (key, (string)link["inwardIssue"]!["key"]!);
+                    var pair = ((string)source["key"]!, key);
                     if (!pairs.Contains(pair))
                         pairs.Add(pair);
                 }
