@@ -51,6 +51,25 @@ namespace SpecSync.Configuration
         [JsonIgnore] public string? ConfigFilePath { get; set; }
         [JsonIgnore] public SpecSyncConfigurationLoadingOptions LoadingOptions { get; set; }
         [JsonIgnore] public List<ConfigurationWarning> Warnings { get; } = new();
+
+        /// <summary>
+        /// Fills a missing user, or the missing password of the same user, from the last known
+        /// remote whose projectUrl matches the remote's.
+        /// </summary>
+        public void ApplyKnownRemoteCredentials()
+        {
+            var known = KnownRemotes.LastOrDefault(r => r.ProjectUrl != null && Remote.ProjectUrl != null &&
+                string.Equals(r.ProjectUrl.TrimEnd('/'), Remote.ProjectUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
+            if (known?.User == null)
+                return;
+            if (Remote.User == null)
+            {
+                Remote.User = known.User;
+                Remote.Password ??= known.Password;
+            }
+            else if (Remote.Password == null && string.Equals(Remote.User, known.User, StringComparison.OrdinalIgnoreCase))
+                Remote.Password = known.Password;
+        }
     }
 
     public class RemoteConfiguration

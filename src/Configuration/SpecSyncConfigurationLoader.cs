@@ -63,13 +63,7 @@ namespace SpecSync.Configuration
                 LoadFile(UserConfigFilePath, userConfig);
                 config.KnownRemotes.AddRange(userConfig.KnownRemotes);
             }
-            var knownRemote = config.KnownRemotes.FirstOrDefault(r => r.ProjectUrl != null && config.Remote.ProjectUrl != null &&
-                string.Equals(r.ProjectUrl.TrimEnd('/'), config.Remote.ProjectUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
-            if (knownRemote != null && config.Remote.User == null)
-            {
-                config.Remote.User = knownRemote.User;
-                config.Remote.Password ??= knownRemote.Password;
-            }
+            config.ApplyKnownRemoteCredentials();
 
             config.BaseFolder = options.HasFlag(SpecSyncConfigurationLoadingOptions.BaseFolderIsConfigFolder)
                 ? config.ConfigurationBaseFolder

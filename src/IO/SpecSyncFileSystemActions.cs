@@ -7,7 +7,6 @@ namespace SpecSync.IO
     {
         bool FileExists(string path);
         string ReadAllText(string path);
-        void WriteAllText(string path, string content);
     }
 
     public class SpecSyncFileSystemActions : IFileSystemActions
@@ -22,7 +21,5 @@ namespace SpecSync.IO
         public bool FileExists(string path) => _fileSystem.File.Exists(path);
 
         public string ReadAllText(string path) => _fileSystem.File.ReadAllText(path);
-
-        public void WriteAllText(string path, string content) => _fileSystem.File.WriteAllText(path, content);
     }
 }

@@ -42,17 +42,7 @@ namespace SpecSync.Tasks
                 return;
             }
 
-            var known = _configuration.KnownRemotes.LastOrDefault(r => r.ProjectUrl != null && remote.ProjectUrl != null &&
-                string.Equals(r.ProjectUrl.TrimEnd('/'), remote.ProjectUrl.TrimEnd('/'), StringComparison.OrdinalIgnoreCase));
-            if (known?.User == null)
-                return;
-            if (remote.User == null)
-            {
-                remote.User = known.User;
-                remote.Password ??= known.Password;
-            }
-            else if (remote.Password == null && string.Equals(remote.User, known.User, StringComparison.OrdinalIgnoreCase))
-                remote.Password = known.Password;
+            _configuration.ApplyKnownRemoteCredentials();
         }
 
         /// <summary>

@@ -72,7 +72,7 @@ namespace SpecSync.Tracing
     }
 
     /// <summary>
-    /// Measures the time of named steps for the 'Timing' diagnostic category.
+    /// Measures the time since the run started, for the 'Timing' diagnostic category.
     /// </summary>
     public class TaskTimer
     {

@@ -20,7 +20,10 @@ namespace SpecSync.PublishTestResults.Loaders
 
     public class TestResultLoaderProvider
     {
-        public IEnumerable<ITestResultLoader> GetLoaders() =>
+        /// <summary>
+        /// Virtual, so that a plugin can register a provider that adds its own loaders.
+        /// </summary>
+        public virtual IEnumerable<ITestResultLoader> GetLoaders() =>
             [new TrxTestResultLoader(), new JUnitXmlTestResultLoader(), new NUnitXmlTestResultLoader(), new CucumberJsonTestResultLoader()];
     }
 
