@@ -83,7 +83,7 @@ namespace SpecSync.Integration.Jira
         }
 
         /// <summary>Jira's timestamps, e.g. '2024-05-01T10:20:30.123+0000'.</summary>
-        private static DateTimeOffset? ParseTimestamp(string? value) =>
+        internal static DateTimeOffset? ParseTimestamp(string? value) =>
             value == null ? null : DateTimeOffset.Parse(Regex.Replace(value, @"([+-]\d\d)(\d\d)$", "$1:$2"), CultureInfo.InvariantCulture);
 
         private JsonObject GetFields(LocalTestCase testCase) => new()

@@ -5,7 +5,6 @@
  * step of the steps text (JiraStepsText), a background step marked 'Background: '. The sync hash
  * is kept in a test case property with the 'updatedOn' time it was stored at.
  */
-using System.Globalization;
 using System.Text.Json.Nodes;
 using SpecSync.Projects;
 using SpecSync.PublishTestResults;
@@ -164,8 +163,8 @@ namespace SpecSync.Integration.Jira.ZephyrScale
                     }
                 ],
                 SyncHash = (string?)syncHash?["hash"],
-                Updated = ParseTimestamp((string?)json["updatedOn"]) ?? default,
-                LastSynced = ParseTimestamp((string?)syncHash?["synced"])
+                Updated = JiraTcmTestCaseStore.ParseTimestamp((string?)json["updatedOn"]) ?? default,
+                LastSynced = JiraTcmTestCaseStore.ParseTimestamp((string?)syncHash?["synced"])
             };
         }
 
@@ -174,9 +173,5 @@ namespace SpecSync.Integration.Jira.ZephyrScale
 
         private static LocalTestCaseStep ParseStep(string description) =>
             JiraStepsText.Parse(description).Steps.FirstOrDefault() ?? new LocalTestCaseStep { Keyword = "*" };
-
-        private static DateTimeOffset? ParseTimestamp(string? value) =>
-            DateTimeOffset.TryParseExact(value, "yyyy-MM-dd'T'HH:mm:ss.fffzzz", CultureInfo.InvariantCulture, DateTimeStyles.None, out var result)
-                ? result : null;
     }
 }
