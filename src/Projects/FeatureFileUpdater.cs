@@ -1,7 +1,7 @@
 /*
- * Edits feature files in place: the link tag of a scenario, link renames, and a scenario's name,
- * tags, steps and examples. Every line it does not change is kept byte-for-byte (line endings, the
- * byte order mark and indentation included). The scenario is found again by re-parsing the file
+ * Edits feature files in place: the link tag of a scenario, link renames, a scenario's name, tags,
+ * steps and examples, and the feature's Background. Every line it does not change is kept
+ * byte-for-byte (line endings, the byte order mark and indentation included). The scenario is found again by re-parsing the file
  * (same name, nearest to its recorded line), so earlier edits of the same file do not misplace it.
  */
 using System.Text;
@@ -72,10 +72,16 @@ namespace SpecSync.Projects
         }
 
         public static void UpdateScenario(SpecSync.IO.IFileSystem fs, LocalTestCase testCase, string name,
-            IReadOnlyList<string> tags, IReadOnlyList<LocalTestCaseStep> steps, IReadOnlyList<LocalTestCaseExamples>? examples)
+            IReadOnlyList<string> tags, IReadOnlyList<LocalTestCaseStep> backgroundSteps, IReadOnlyList<LocalTestCaseStep> steps,
+            IReadOnlyList<LocalTestCaseExamples>? examples)
         {
             var file = Read(fs, testCase.FeatureFilePath);
             var scenario = FindScenario(file, testCase);
+            if (!FormatSteps(backgroundSteps, "").SequenceEqual(FormatSteps(testCase.BackgroundSteps, "")))
+            {
+                testCase.Line = scenario.Location.Line + ReplaceBackground(file, scenario, backgroundSteps);
+                scenario = FindScenario(file, testCase);
+            }
             var index = scenario.Location.Line - 1;
             var oldSteps = scenario.Steps.ToList();
             var stepIndent = oldSteps.Any() ? file.Indent(oldSteps[0].Location.Line - 1) : file.Indent(index) + "  ";
@@ -110,6 +116,7 @@ namespace SpecSync.Projects
 
             testCase.Name = name;
             testCase.Tags = tags.Select(t => t.TrimStart('@')).ToList();
+            testCase.BackgroundSteps = backgroundSteps.ToList();
             testCase.Steps = steps.ToList();
             if (examples != null)
                 testCase.Examples = examples.ToList();
@@ -117,8 +124,8 @@ namespace SpecSync.Projects
         }
 
         public static string CreateFeatureFile(SpecSync.IO.IFileSystem fs, string folder, string featureName,
-            string scenarioName, string testCaseKey, IReadOnlyList<string> tags, IReadOnlyList<LocalTestCaseStep> steps,
-            IReadOnlyList<LocalTestCaseExamples>? examples)
+            string scenarioName, string testCaseKey, IReadOnlyList<string> tags, IReadOnlyList<LocalTestCaseStep> backgroundSteps,
+            IReadOnlyList<LocalTestCaseStep> steps, IReadOnlyList<LocalTestCaseExamples>? examples)
         {
             fs.Directory.CreateDirectory(folder);
             var fileName = string.Concat(featureName.Split(fs.Path.GetInvalidFileNameChars())).Trim();
@@ -130,6 +137,8 @@ namespace SpecSync.Projects
 
             var hasExamples = examples != null && examples.Any();
             var lines = new List<string> { "Feature: " + featureName, "" };
+            if (backgroundSteps.Any())
+                lines.AddRange(FormatSteps(backgroundSteps, "  ").Prepend("Background:").Append(""));
             lines.Add(string.Join(" ", tags.Select(t => "@" + t.TrimStart('@')).Append("@" + LocalTestCase.LinkTagPrefix + testCaseKey)));
             lines.Add((hasExamples ? "Scenario Outline: " : "Scenario: ") + scenarioName);
             lines.AddRange(FormatSteps(steps, "  "));
@@ -174,6 +183,35 @@ namespace SpecSync.Projects
             return (candidates.Any() ? candidates : scenarios)
                        .OrderBy(s => s.Location.Line < testCase.Line ? 1 : 0).ThenBy(s => Math.Abs(s.Location.Line - testCase.Line)).FirstOrDefault()
                    ?? throw new SpecSyncException($"The scenario '{testCase.Name}' cannot be found in the feature file '{testCase.RelativePath}'.");
+        }
+
+        /// <summary>
+        /// Gives the feature's Background the steps (less those of the scenario's rule's own Background, which stay);
+        /// returns by how many lines the file grew.
+        /// </summary>
+        private static int ReplaceBackground(FeatureFileLines file, Scenario scenario, IReadOnlyList<LocalTestCaseStep> steps)
+        {
+            var feature = new Parser().Parse(new StringReader(string.Concat(file.Lines))).Feature!;
+            var rule = feature.Children.OfType<Rule>().FirstOrDefault(r => r.Children.OfType<Scenario>().Any(s => s.Location.Line == scenario.Location.Line));
+            var featureSteps = steps.SkipLast(rule?.Children.OfType<Background>().SelectMany(b => b.Steps).Count() ?? 0).ToList();
+            var background = feature.Children.OfType<Background>().FirstOrDefault();
+            var count = file.Lines.Count;
+            if (background != null)
+            {
+                var oldSteps = background.Steps.ToList();
+                var start = oldSteps.Any() ? oldSteps[0].Location.Line - 1
+                    : background.Location.Line + (string.IsNullOrWhiteSpace(background.Description) ? 0 : background.Description.Trim('\r', '\n').Split('\n').Length);
+                var indent = oldSteps.Any() ? file.Indent(start) : file.Indent(background.Location.Line - 1) + "  ";
+                file.Replace(start, oldSteps.Any() ? EndOfStep(file, oldSteps[^1]) + 1 : start, FormatSteps(featureSteps, indent));
+            }
+            else if (featureSteps.Any())
+            {
+                var first = feature.Children.First();
+                var start = ((first as IHasTags)?.Tags.Select(t => t.Location.Line).Append(first.Location.Line).Min() ?? first.Location.Line) - 1;
+                var indent = file.Indent(first.Location.Line - 1);
+                file.Replace(start, start, FormatSteps(featureSteps, indent + "  ").Prepend(indent + "Background:").Append(""));
+            }
+            return file.Lines.Count - count;
         }
 
         private static int EndOfStep(FeatureFileLines file, Step step)

@@ -32,9 +32,9 @@ namespace SpecSync.Projects
             return LoadAllTestCases().Where(tc => filter == null || filter.Matches(tc)).ToList();
         }
 
-        public IReadOnlyList<LocalTestCase> LoadAllTestCases()
+        public IReadOnlyList<LocalTestCase> LoadAllTestCases(bool applySourceFileFilter = true)
         {
-            var sourceFilters = ParseSourceFileFilter(_configuration.ToolSettings.SourceFileFilter);
+            var sourceFilters = ParseSourceFileFilter(applySourceFileFilter ? _configuration.ToolSettings.SourceFileFilter : null);
             var baseFolder = _fileSystem.Path.GetFullPath(BaseFolder);
             var files = _fileSystem.Directory.EnumerateFiles(baseFolder, "*.feature", SearchOption.AllDirectories)
                 .Select(path => (path, relativePath: _fileSystem.Path.GetRelativePath(baseFolder, path).Replace('\\', '/')))

@@ -92,8 +92,8 @@ namespace SpecSync.Tasks
                     var examples = local.IsOutline && remote.Examples is { Count: > 0 } ? remote.Examples : null;
                     _tracer.Log($"{label}: updating scenario '{local.Name}'" + (dryRun ? " (dry run)" : ""));
                     if (!dryRun)
-                        FeatureFileUpdater.UpdateScenario(_fileSystem, local, remote.Name, tags, remote.Steps, examples);
-                    pulled[key] = WithContent(local, remote.Name, tags, remote.Steps, examples ?? local.Examples);
+                        FeatureFileUpdater.UpdateScenario(_fileSystem, local, remote.Name, tags, remote.BackgroundSteps, remote.Steps, examples);
+                    pulled[key] = WithContent(local, remote.Name, tags, remote.BackgroundSteps, remote.Steps, examples ?? local.Examples);
                     changed++;
                 }
                 catch (Exception ex) when (ex is SpecSyncException or IOException)
@@ -105,7 +105,8 @@ namespace SpecSync.Tasks
 
             if (pullSettings.EnableCreatingNewLocalTestCases)
             {
-                var linkedKeys = _localProject.LoadAllTestCases().Select(tc => tc.TestCaseLink).OfType<string>()
+                // linked from any scenario under the base folder, whatever the source file filter
+                var linkedKeys = _localProject.LoadAllTestCases(applySourceFileFilter: false).Select(tc => tc.TestCaseLink).OfType<string>()
                     .ToHashSet(StringComparer.OrdinalIgnoreCase);
                 var filter = TestCaseFilter.Parse(_configuration.ToolSettings.LocalTestCaseFilter);
                 var folder = _configuration.BaseFolder ?? _fileSystem.Directory.GetCurrentDirectory();
@@ -116,7 +117,7 @@ namespace SpecSync.Tasks
                             FeatureFilePath = "", RelativePath = "", FeatureName = remote.Name, FeatureTags = new(), BackgroundSteps = new(),
                             TestCaseLink = remote.Key
                         },
-                        remote.Name, remote.Labels, remote.Steps, remote.Examples);
+                        remote.Name, remote.Labels, remote.BackgroundSteps, remote.Steps, remote.Examples);
                     candidate.IsOutline = candidate.Examples.Count > 0;
                     if (filter != null && !filter.Matches(candidate))
                         continue;
@@ -130,7 +131,7 @@ namespace SpecSync.Tasks
                         _tracer.Log($"{remote.Key}: creating scenario '{remote.Name}'" + (dryRun ? " (dry run)" : ""));
                         if (!dryRun)
                             FeatureFileUpdater.CreateFeatureFile(_fileSystem, folder, remote.Name, remote.Name, remote.Key,
-                                remote.Labels, remote.Steps, candidate.IsOutline ? remote.Examples : null);
+                                remote.Labels, remote.BackgroundSteps, remote.Steps, candidate.IsOutline ? remote.Examples : null);
                         pulled[remote.Key] = candidate;
                         created++;
                     }
@@ -173,11 +174,11 @@ namespace SpecSync.Tasks
         }
 
         private static LocalTestCase WithContent(LocalTestCase testCase, string name, IReadOnlyList<string> tags,
-            IReadOnlyList<LocalTestCaseStep> steps, IReadOnlyList<LocalTestCaseExamples> examples) => new()
+            IReadOnlyList<LocalTestCaseStep> backgroundSteps, IReadOnlyList<LocalTestCaseStep> steps, IReadOnlyList<LocalTestCaseExamples> examples) => new()
         {
             FeatureFilePath = testCase.FeatureFilePath, RelativePath = testCase.RelativePath, FeatureName = testCase.FeatureName,
             Name = name, Description = testCase.Description, IsOutline = testCase.IsOutline, Line = testCase.Line,
-            Tags = tags.ToList(), FeatureTags = testCase.FeatureTags, BackgroundSteps = testCase.BackgroundSteps,
+            Tags = tags.ToList(), FeatureTags = testCase.FeatureTags, BackgroundSteps = backgroundSteps.ToList(),
             Steps = steps.ToList(), Examples = examples.ToList(), TestCaseLink = testCase.TestCaseLink
         };
     }

@@ -114,7 +114,7 @@ public class ProjectsTests : IDisposable
         var path = _folder.Write("login.feature", Login);
         var outline = Load()[1];
 
-        FeatureFileUpdater.UpdateScenario(FileSystem.Instance, outline, "Type <who>", new[] { "new" },
+        FeatureFileUpdater.UpdateScenario(FileSystem.Instance, outline, "Type <who>", new[] { "new" }, outline.BackgroundSteps,
             new[] { new LocalTestCaseStep { Keyword = "When", Text = "typing <who>" } },
             new[] { new LocalTestCaseExamples { Header = { "who" }, Rows = { new() { "Cy" } } } });
 
@@ -124,7 +124,7 @@ public class ProjectsTests : IDisposable
         Assert.Equal((reloaded.Line, reloaded.Name), (outline.Line, outline.Name));
 
         var created = FeatureFileUpdater.CreateFeatureFile(FileSystem.Instance, Path.Combine(_folder.Path, "new"), "Login", "Type <who>",
-            "PRJ-9", outline.Tags, outline.Steps, outline.Examples);
+            "PRJ-9", outline.Tags, outline.BackgroundSteps, outline.Steps, outline.Examples);
         var parsed = Load(sourceFilter: "new/*.feature").Single();
         Assert.Equal(("login.feature", "PRJ-9", "Cy"), (Path.GetFileName(created).ToLowerInvariant(), parsed.TestCaseLink, parsed.Examples[0].Rows[0][0]));
         Assert.Equal(("Type <who>", "new", "typing <who>"), (parsed.Name, parsed.Tags.Single(), parsed.Steps.Single().Text));

@@ -97,6 +97,30 @@ public class PullTests : IDisposable
     }
 
     [Fact]
+    public void Create_only_with_a_source_file_filter_creates_no_scenario_for_test_cases_linked_outside_the_filter()
+    {
+        PushAndGetKeys();
+
+        var pull = Run("pull", "--createOnly", "--sourceFileFilter", "sub/**");
+
+        Assert.Contains("0 created", pull.Output);
+        Assert.Single(Directory.GetFiles(_folder.Path, "*.feature", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public void Background_changed_on_the_server_is_pulled_into_the_feature_and_pushed_to_the_sibling_test_cases()
+    {
+        var keys = PushAndGetKeys();
+        EditIssue(keys[0], "Log in", "Given the user enters", "Background:\nGiven the app is open\nScenario:\nGiven the user enters");
+
+        Assert.Contains("1 changed", Run("pull").Output);
+
+        Assert.Contains("Background:\n  Given the app is open\n", _folder.Read("login.feature").Replace("\r", ""));
+        Assert.Contains("0 linked, 1 updated, 1 unchanged, 0 failed", Run("push").Output);
+        Assert.Contains("Given the app is open", (string)GetFields(keys[1])[JiraState.StepsFieldId]!);
+    }
+
+    [Fact]
     public void Scenario_changed_on_both_sides_is_kept_with_a_warning()
     {
         var keys = PushAndGetKeys();
