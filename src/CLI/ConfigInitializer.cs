@@ -44,6 +44,8 @@ namespace SpecSync.CLI
         private readonly IConsole _console;
         private readonly SpecSyncProduct _product;
         private readonly Action<IObjectContainer, SpecSyncProduct> _configureContainerForProduct;
+        // the --ignoreCertificateErrorsForThumbprint of the init command, for the connection check
+        public string? IgnoreCertificateErrorsForThumbprint { get; init; }
 
         public ConfigInitializer(IConsole console, SpecSyncProduct product, Action<IObjectContainer, SpecSyncProduct> configureContainerForProduct)
         {
@@ -345,6 +347,7 @@ namespace SpecSync.CLI
                 configuration.Remote!.Password = _passwordHelper.ReadPassword($"{passwordArgumentName} for user '{configuration.Remote!.User}'");
             }
 
+            configuration.Remote!.IgnoreCertificateErrorsForThumbprint = IgnoreCertificateErrorsForThumbprint;
             // Remote settings are resolved only after the user and password are set, so the
             // connector is opened with the final values.
             task.ResolveRemoteSettings(null);

@@ -1,6 +1,7 @@
 /*
  * The init command: runs the configuration wizard (SpecSync.CLI.ConfigInitializer) on the engine's
- * console, for the engine's product, with the product hook the command line handed to the engine.
+ * console, for the engine's product, with the product hook the command line handed to the engine
+ * and the certificate thumbprint the command line trusts.
  */
 using SpecSync.CLI;
 using SpecSync.Configuration;
@@ -30,7 +31,8 @@ namespace SpecSync.Tasks
         public CommandResult Execute(InitializeConfigContext context)
         {
             context.ConfigFilePath = SpecSyncConfigFileWriter.GetConfigFilePath(context.ConfigFilePath);
-            new ConfigInitializer(_console, _configuration.Product, _productContainerConfigurator.Configure).Init(context);
+            new ConfigInitializer(_console, _configuration.Product, _productContainerConfigurator.Configure)
+                { IgnoreCertificateErrorsForThumbprint = _configuration.Remote.IgnoreCertificateErrorsForThumbprint }.Init(context);
             return CommandResult.Success;
         }
     }

@@ -70,6 +70,18 @@ public class InitUpgradeTests : IDisposable
     }
 
     [Fact]
+    public void Init_connection_check_trusts_the_certificate_thumbprint_given_to_init()
+    {
+        var options = new JiraServerOptions();
+        using var server = (IDisposable)JiraServerApp.Start("https://127.0.0.1:0", options);
+
+        var run = CliRun.Run(new AnsweringCliHandler(JiraServerApp.GetAddress((WebApplication)server), "PRJ", "y", "admin", "admin-token"),
+            _folder.Path, "init", "--ignoreCertificateErrorsForThumbprint", options.Certificate!.Thumbprint);
+
+        Assert.Contains("Connection was successful.", run.Output);
+    }
+
+    [Fact]
     public void Init_asks_again_after_a_bad_server_url_or_project_key()
     {
         var run = Init("ftp://jira", "http://jira:8080", "P R", "P1", "n", "ZephyrScale", "y");
