@@ -108,7 +108,13 @@ namespace SpecSync.Synchronization
             foreach (var warning in config.Warnings)
                 tracer.TraceWarning(WarningCode.ConfigurationWarning, warning.Message);
 
-            var result = Container.Resolve<PluginLoader>().LoadPlugins() ? operation() : CommandResult.Error;
+            var result = CommandResult.Error;
+            if (Container.Resolve<PluginLoader>().LoadPlugins())
+            {
+                tracer.LogDiag("Timing", $"{commandName}: task started");
+                result = operation();
+                tracer.LogDiag("Timing", $"{commandName}: task finished");
+            }
             if (result == CommandResult.Success && tracer.ErrorCount > 0)
                 result = CommandResult.Error;
             if (result == CommandResult.Success && tracer.WarningCount > 0)

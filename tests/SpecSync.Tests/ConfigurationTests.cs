@@ -94,6 +94,15 @@ public class ConfigurationTests : IDisposable
     }
 
     [Fact]
+    public void Diag_Timing_logs_the_elapsed_time_where_the_task_starts_and_ends()
+    {
+        var run = CliRun.Run(_folder.Path, "info", "--diag", "Timing");
+
+        Assert.Matches(@"\[Timing\] \d+ms: info: task started(.|\n)*\[Timing\] \d+ms: info: task finished", run.Output);
+        Assert.DoesNotContain("[Timing]", CliRun.Run(_folder.Path, "info").Output);
+    }
+
+    [Fact]
     public void Overrides_set_values_with_the_type_of_the_setting()
     {
         var config = new SpecSyncConfiguration();
