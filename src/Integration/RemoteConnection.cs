@@ -49,8 +49,8 @@ namespace SpecSync.Integration
 
     public interface ITestRunStore
     {
-        /// <summary>Creates a test run from the run settings (name, ...) and returns its key.</summary>
-        string CreateTestRun(IReadOnlyDictionary<string, string> runSettings);
+        /// <summary>Checks the run and result settings, then creates a test run from the run settings (name, ...) and returns its key.</summary>
+        string CreateTestRun(IReadOnlyDictionary<string, string> runSettings, IReadOnlyDictionary<string, string> resultSettings);
         /// <summary>Records the results with the result settings (comment, ...).</summary>
         void AddResults(string runKey, IReadOnlyList<RemoteTestResult> results, IReadOnlyDictionary<string, string> resultSettings);
         void AttachFile(string runKey, string fileName, byte[] content);

@@ -78,7 +78,7 @@ namespace SpecSync.Tasks
                 return CommandResult.Success;
             }
 
-            var runKey = testRunStore.CreateTestRun(runSettings);
+            var runKey = testRunStore.CreateTestRun(runSettings, publishSettings.TestResultSettings);
             testRunStore.AddResults(runKey, results, publishSettings.TestResultSettings);
             foreach (var attachment in attachments)
                 testRunStore.AttachFile(runKey, Path.GetFileName(attachment), _fileSystem.File.ReadAllBytes(attachment));

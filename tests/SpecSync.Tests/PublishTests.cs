@@ -119,9 +119,11 @@ public class PublishTests : IDisposable
     }
 
     [Fact]
-    public void Dry_run_sends_nothing_and_an_unknown_run_setting_is_an_error()
+    public void Dry_run_sends_nothing_and_an_unknown_run_or_result_setting_is_an_error_that_creates_no_cycle()
     {
         Assert.Equal((int)CommandResult.Warning, Publish("-r", "results.xml", "--dryRun").ExitCode);
+        Assert.Contains("Unknown test result setting 'browser'.", Publish("-r", "results.xml", "--testResultSetting", "browser=x").All);
+        Assert.Empty(Zephyr.TestCycles);
         SetRunSettings("\"testRunSettings\": {\"nosuch\": \"1\"}");
         var unknown = Publish("-r", "results.xml");
 

@@ -73,8 +73,11 @@ namespace SpecSync.Integration.Jira.ZephyrScale
         public IReadOnlyList<(string Source, string Clone)> GetClonePairs(int? cloneOpId) =>
             throw new SpecSyncException("Re-linking cloned test cases is not available for Zephyr Scale test cases.");
 
-        public string CreateTestRun(IReadOnlyDictionary<string, string> runSettings)
+        public string CreateTestRun(IReadOnlyDictionary<string, string> runSettings, IReadOnlyDictionary<string, string> resultSettings)
         {
+            var unknown = resultSettings.Keys.FirstOrDefault(k => !TestResultSettingNames.Contains(k, StringComparer.OrdinalIgnoreCase));
+            if (unknown != null)
+                throw new SpecSyncException($"Unknown test result setting '{unknown}'. For Zephyr Scale test results you can specify '{string.Join("', '", TestResultSettingNames)}'.");
             var body = new JsonObject { ["projectKey"] = _projectKey };
             foreach (var (name, value) in runSettings)
             {
@@ -90,9 +93,6 @@ namespace SpecSync.Integration.Jira.ZephyrScale
 
         public void AddResults(string runKey, IReadOnlyList<RemoteTestResult> results, IReadOnlyDictionary<string, string> resultSettings)
         {
-            var unknown = resultSettings.Keys.FirstOrDefault(k => !TestResultSettingNames.Contains(k, StringComparer.OrdinalIgnoreCase));
-            if (unknown != null)
-                throw new SpecSyncException($"Unknown test result setting '{unknown}'. For Zephyr Scale test results you can specify '{string.Join("', '", TestResultSettingNames)}'.");
             var comment = resultSettings.GetValueOrDefault("comment");
             var body = new JsonArray(results.Select(r => (JsonNode)new JsonObject
             {
