@@ -3,6 +3,7 @@
  * @tc:SOURCE link tags to @tc:TARGET of the clones. Clone pairs come from the remote test cases
  * (their clone links) and from the optional work item clones CSV file (source and target columns).
  */
+using System.Text.RegularExpressions;
 using SpecSync.Configuration;
 using SpecSync.Integration;
 using SpecSync.IO;
@@ -77,7 +78,9 @@ namespace SpecSync.Tasks
 
             var rows = _fileSystem.File.ReadAllLines(filePath)
                 .Where(line => line.Trim().Length > 0)
-                .Select(line => line.Split(',').Select(cell => cell.Trim().Trim('"').Trim()).ToArray())
+                // a value in double quotes may hold commas, and "" for a quote
+                .Select(line => Regex.Matches(line, @"(?:^|,)\s*(?:""(?<quoted>(?:[^""]|"""")*)""|(?<plain>[^,]*))")
+                    .Select(m => m.Groups["quoted"].Success ? m.Groups["quoted"].Value.Replace("\"\"", "\"").Trim() : m.Groups["plain"].Value.Trim()).ToArray())
                 .ToList();
             var header = rows.FirstOrDefault() ?? Array.Empty<string>();
             var sourceIndex = Array.FindIndex(header, h => h.Equals("source", StringComparison.OrdinalIgnoreCase));

@@ -78,10 +78,10 @@ public class ReLinkTests : IDisposable
     }
 
     [Fact]
-    public void Clones_file_adds_pairs_and_a_file_without_target_column_or_missing_is_an_error_naming_it()
+    public void Clones_file_adds_pairs_with_quoted_commas_and_a_file_without_target_column_or_missing_is_an_error_naming_it()
     {
         var keys = Links();
-        _folder.Write("clones.csv", $"id,target,source\n1,NEW-1,{keys[0]}\n2,NEW-2,{keys[1]}\n");
+        _folder.Write("clones.csv", $"title,target,source\n\"Log in, \"\"happy\"\" path\",NEW-1,{keys[0]}\n2,\"NEW-2\",{keys[1]}\n");
 
         var reLink = Run("re-link", "--workItemClonesFile", "clones.csv");
 
