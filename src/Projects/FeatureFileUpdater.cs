@@ -1,8 +1,9 @@
 /*
  * Edits feature files in place: the link tag of a scenario, link renames, a scenario's name, tags,
  * steps and examples, and the feature's Background. Every line it does not change is kept
- * byte-for-byte (line endings, the byte order mark and indentation included). The scenario is found again by re-parsing the file
- * (same name, nearest to its recorded line), so earlier edits of the same file do not misplace it.
+ * byte-for-byte (line endings, the byte order mark and indentation included). The scenario is
+ * found again by re-parsing the file (same name, nearest to its recorded line), so earlier edits
+ * of the same file do not misplace it.
  */
 using System.Text;
 using System.Text.RegularExpressions;
@@ -83,10 +84,7 @@ namespace SpecSync.Projects
                 scenario = FindScenario(file, testCase);
             }
             var index = scenario.Location.Line - 1;
-            var oldSteps = scenario.Steps.ToList();
-            var stepIndent = oldSteps.Any() ? file.Indent(oldSteps[0].Location.Line - 1) : file.Indent(index) + "  ";
-            var stepsEnd = oldSteps.Any() ? EndOfStep(file, oldSteps[^1]) + 1
-                : index + 1 + (string.IsNullOrWhiteSpace(scenario.Description) ? 0 : scenario.Description.Trim('\r', '\n').Split('\n').Length);
+            var (stepsStart, stepsEnd, stepIndent) = StepsRange(file, scenario);
 
             // bottom-up, so that the line numbers of the parts above stay valid
             if (examples != null)
@@ -103,7 +101,7 @@ namespace SpecSync.Projects
                 else if (examples.Any())
                     file.Replace(stepsEnd, stepsEnd, FormatExamples(examples, stepIndent, "Examples").Prepend(""));
             }
-            file.Replace(oldSteps.Any() ? oldSteps[0].Location.Line - 1 : stepsEnd, stepsEnd, FormatSteps(steps, stepIndent));
+            file.Replace(stepsStart, stepsEnd, FormatSteps(steps, stepIndent));
             file.Lines[index] = file.Indent(index) + scenario.Keyword + ": " + name + file.Lines[index][file.Content(index).Length..];
 
             var link = scenario.Tags.FirstOrDefault(IsLinkTag)?.Name;
@@ -198,11 +196,8 @@ namespace SpecSync.Projects
             var count = file.Lines.Count;
             if (background != null)
             {
-                var oldSteps = background.Steps.ToList();
-                var start = oldSteps.Any() ? oldSteps[0].Location.Line - 1
-                    : background.Location.Line + (string.IsNullOrWhiteSpace(background.Description) ? 0 : background.Description.Trim('\r', '\n').Split('\n').Length);
-                var indent = oldSteps.Any() ? file.Indent(start) : file.Indent(background.Location.Line - 1) + "  ";
-                file.Replace(start, oldSteps.Any() ? EndOfStep(file, oldSteps[^1]) + 1 : start, FormatSteps(featureSteps, indent));
+                var (start, end, indent) = StepsRange(file, background);
+                file.Replace(start, end, FormatSteps(featureSteps, indent));
             }
             else if (featureSteps.Any())
             {
@@ -212,6 +207,19 @@ namespace SpecSync.Projects
                 file.Replace(start, start, FormatSteps(featureSteps, indent + "  ").Prepend(indent + "Background:").Append(""));
             }
             return file.Lines.Count - count;
+        }
+
+        /// <summary>
+        /// The lines of a scenario's or background's steps (an empty range after its description when
+        /// it has none) and their indentation.
+        /// </summary>
+        private static (int Start, int End, string Indent) StepsRange(FeatureFileLines file, StepsContainer container)
+        {
+            var steps = container.Steps.ToList();
+            if (steps.Any())
+                return (steps[0].Location.Line - 1, EndOfStep(file, steps[^1]) + 1, file.Indent(steps[0].Location.Line - 1));
+            var end = container.Location.Line + (string.IsNullOrWhiteSpace(container.Description) ? 0 : container.Description.Trim('\r', '\n').Split('\n').Length);
+            return (end, end, file.Indent(container.Location.Line - 1) + "  ");
         }
 
         private static int EndOfStep(FeatureFileLines file, Step step)

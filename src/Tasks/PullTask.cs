@@ -114,7 +114,7 @@ namespace SpecSync.Tasks
                 {
                     var candidate = WithContent(new LocalTestCase
                         {
-                            FeatureFilePath = "", RelativePath = "", FeatureName = remote.Name, FeatureTags = new(), BackgroundSteps = new(),
+                            FeatureFilePath = "", RelativePath = "", FeatureName = remote.Name, FeatureTags = new(),
                             TestCaseLink = remote.Key
                         },
                         remote.Name, remote.Labels, remote.BackgroundSteps, remote.Steps, remote.Examples);
