@@ -276,7 +276,7 @@ namespace SpecSync.AzureDevOps.CLI
                         passwordPrompt = "API token or password";
                         break;
                 }
-                specSyncConfiguration.Remote.Password = _passwordHelper.ReadPassword($"{passwordPrompt} for user '{settings.UserName}'");
+                specSyncConfiguration.Remote.Password = _passwordHelper.ReadPassword($"{passwordPrompt} for user '{specSyncConfiguration.Remote.User}'");
             }
 
             // Remote settings are resolved into syncSettings only after user and password are
