@@ -94,7 +94,7 @@ namespace SpecSync.Projects
                 {
                     var first = oldExamples[0];
                     var last = oldExamples[^1];
-                    var start = first.Tags.Select(t => t.Location.Line).Append(first.Location.Line).Min() - 1;
+                    var start = FirstLineIndex(first);
                     var end = (last.TableBody.LastOrDefault()?.Location ?? last.TableHeader?.Location ?? last.Location).Line;
                     file.Replace(start, end, FormatExamples(examples, file.Indent(first.Location.Line - 1), first.Keyword));
                 }
@@ -202,7 +202,7 @@ namespace SpecSync.Projects
             else if (featureSteps.Any())
             {
                 var first = feature.Children.First();
-                var start = ((first as IHasTags)?.Tags.Select(t => t.Location.Line).Append(first.Location.Line).Min() ?? first.Location.Line) - 1;
+                var start = FirstLineIndex(first);
                 var indent = file.Indent(first.Location.Line - 1);
                 file.Replace(start, start, FormatSteps(featureSteps, indent + "  ").Prepend(indent + "Background:").Append(""));
             }
@@ -221,6 +221,10 @@ namespace SpecSync.Projects
             var end = container.Location.Line + (string.IsNullOrWhiteSpace(container.Description) ? 0 : container.Description.Trim('\r', '\n').Split('\n').Length);
             return (end, end, file.Indent(container.Location.Line - 1) + "  ");
         }
+
+        /// <summary>The index of an element's first line, its tags included.</summary>
+        private static int FirstLineIndex(IHasLocation element) =>
+            ((element as IHasTags)?.Tags.Select(t => t.Location.Line).Append(element.Location.Line).Min() ?? element.Location.Line) - 1;
 
         private static int EndOfStep(FeatureFileLines file, Step step)
         {
