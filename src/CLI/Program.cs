@@ -6,7 +6,7 @@ using SpecSync.IO;
 
 namespace SpecSync.CLI
 {
-    class Program
+    partial class Program
     {
         static async Task<int> Main(string[] args)
         {

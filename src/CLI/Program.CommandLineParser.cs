@@ -20,7 +20,7 @@ using SpecSync.Utils;
 
 namespace SpecSync.CLI
 {
-    class Program
+    partial class Program
     {
         /// <summary>
         /// Runs the verb chosen on the command line and returns its exit code. The three names
