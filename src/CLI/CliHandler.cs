@@ -448,9 +448,9 @@ namespace SpecSync.CLI
         {
             private readonly IFileSystem _fileSystem;
 
-            public ConfigFileLoaderForLicenseCheck(IFileSystemActions fileSystemActions, IFileSystem _fileSystem) : base(fileSystemActions)
+            public ConfigFileLoaderForLicenseCheck(IFileSystemActions fileSystemActions, IFileSystem fileSystem) : base(fileSystemActions)
             {
-                this._fileSystem = _fileSystem;
+                _fileSystem = fileSystem;
             }
 
 
@@ -463,9 +463,8 @@ namespace SpecSync.CLI
                 }
                 else
                 {
-                    var remoteConfig = config.Remote;
                     // Keeps any project URL that is already set.
-                    remoteConfig.ProjectUrl ??= "https://sample.ado/project";
+                    config.Remote.ProjectUrl ??= "https://sample.ado/project";
                     config.ConfigurationBaseFolder = _fileSystem.Directory.GetCurrentDirectory();
 
                     config.Jira = new JiraConfiguration { TcmSolution = JiraTcmSolution.SpecFlowPlusLink };
@@ -490,8 +489,7 @@ namespace SpecSync.CLI
         /// </summary>
         protected override async Task<string?> GetAuthorSignatureThumbprint(PackageReaderBase packageReader)
         {
-            CancellationToken cancellationToken = CancellationToken.None;
-            var signature = await packageReader.GetPrimarySignatureAsync(cancellationToken);
+            var signature = await packageReader.GetPrimarySignatureAsync(CancellationToken.None);
             if (signature == null)
                 return null;
 
@@ -564,8 +562,7 @@ namespace SpecSync.CLI
             // Uses the same default policy as NuGet's verify command.
             var verifierSettings = SignedPackageVerifierSettings.GetVerifyCommandDefaultPolicy(null);
 
-            var result = await verifier.VerifySignaturesAsync(packageReader, verifierSettings, CancellationToken.None, default);
-            return result;
+            return await verifier.VerifySignaturesAsync(packageReader, verifierSettings, CancellationToken.None, default);
         }
     }
 }

@@ -107,7 +107,7 @@ namespace SpecSync.CLI
             // Once the connection check succeeds, the user can choose to keep credentials out of
             // the project file. The offer is skipped when the credentials already came from the
             // user-config file, because they are stored there already.
-            SpecSyncConfigFileWriter configFileWriterContent;
+            SpecSyncConfigFileWriter configFileWriter;
             if (checkConnect)
             {
                 if (!CheckConnect(settings))
@@ -152,12 +152,12 @@ namespace SpecSync.CLI
                 }
             }
             
-            configFileWriterContent = GetConfigFileContent(settings);
+            configFileWriter = GetConfigFileContent(settings);
             
             _console.WriteLine("");
             _console.WriteLine("About to write to " + settings.ConfigFilePath + ":");
             _console.WriteLine("");
-            _console.WriteLine(configFileWriterContent.FileContent, TraceHighlight.Information);
+            _console.WriteLine(configFileWriter.FileContent, TraceHighlight.Information);
 
             // Credentials are only announced here and are not displayed. They are written only
             // after the confirmation below and after the project file has been saved.
@@ -173,7 +173,7 @@ namespace SpecSync.CLI
 
             // The project config is written first. If writing it fails, the method returns false
             // before the user config is touched, and Init prints "Cancelled.".
-            if (!SaveFile(configFileWriterContent))
+            if (!SaveFile(configFileWriter))
                 return false;
 
             // A failure here is only reported inside AddCredentialsToUserConfig. "Config file
@@ -246,13 +246,13 @@ namespace SpecSync.CLI
             try
             {
                 var configFilePath = SpecSyncConfigurationLoader.UserConfigFilePath;
-                var configFileWriterContent = SpecSyncConfigFileWriter.LoadOrCreate(configFilePath, settings.Product);
+                var userConfigFileWriter = SpecSyncConfigFileWriter.LoadOrCreate(configFilePath, settings.Product);
                 // The "[]" path appends a new known-remote entry, and "[^1]" on the next line
                 // addresses the last entry, which is the one just appended. These two calls must
                 // stay in this order, or the user name would go onto a different entry.
-                configFileWriterContent.SetConfigValue("knownRemotes[]/projectUrl", settings.ProjectUrl!);
-                configFileWriterContent.SetConfigValue("knownRemotes[^1]/user", settings.UserName!);
-                configFileWriterContent.Save();
+                userConfigFileWriter.SetConfigValue("knownRemotes[]/projectUrl", settings.ProjectUrl!);
+                userConfigFileWriter.SetConfigValue("knownRemotes[^1]/user", settings.UserName!);
+                userConfigFileWriter.Save();
             }
             catch (Exception ex)
             {
@@ -359,9 +359,9 @@ namespace SpecSync.CLI
                 CreateConnector(syncSettings);
                 return true;
             }
-            catch (SpecSyncException pcex)
+            catch (SpecSyncException ex)
             {
-                _console.WriteLine(pcex.Message, TraceHighlight.Failure, 1);
+                _console.WriteLine(ex.Message, TraceHighlight.Failure, 1);
                 return false;
             }
         }

@@ -97,11 +97,11 @@ public class PublishTestResultsCommand : LocalTestCaseProcessingCommand
         base.AddCommandOptions(fileSystem);
     }
 
-    private static IEnumerable<string> GetTestResultFormatCompletions(CompletionContext arg)
+    private static IEnumerable<string> GetTestResultFormatCompletions(CompletionContext completionContext)
     {
         // Only text completion requests get suggestions; any other completion context receives an
         // empty list.
-        if (arg is not TextCompletionContext)
+        if (completionContext is not TextCompletionContext)
         {
             return Array.Empty<string>();
         }
@@ -109,11 +109,10 @@ public class PublishTestResultsCommand : LocalTestCaseProcessingCommand
         // Each loader's ServiceDescription is cut at the first ':' and the head is normalised: an
         // all-uppercase name such as 'TRX' becomes 'trx', and any other name goes through the
         // camel-case helper.
-        string[] availableFormats = LoadTestResultTask.GetAvailableLoaders(new TestResultLoaderProvider())
+        return LoadTestResultTask.GetAvailableLoaders(new TestResultLoaderProvider())
                                                       .Select(x => x.ServiceDescription.Split(':', 2)[0])
                                                       .Select(f => f.All(char.IsUpper) ? f.ToLowerInvariant() : f.ToCamelCase())
                                                       .ToArray();
-        return availableFormats;
     }
 
     public List<TestResultSource>? GetTestResultSources(CliContext context)

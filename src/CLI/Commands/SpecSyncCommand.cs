@@ -73,20 +73,18 @@ public abstract class SpecSyncCommand : ConsoleCommand
         base.AddCommandOptions(fileSystem);
     }
 
-    private IEnumerable<string> GetConfigFileCompletions(CompletionContext arg, IFileSystem fileSystem)
+    private IEnumerable<string> GetConfigFileCompletions(CompletionContext completionContext, IFileSystem fileSystem)
     {
-        if (arg is not TextCompletionContext)
+        if (completionContext is not TextCompletionContext)
         {
             return Array.Empty<string>();
         }
 
         // Only .json files in the current folder itself are offered, matched case-insensitively on
         // the typed prefix, e.g. 'my' matches 'MyProject.json'.
-        IEnumerable<string> fileNames = fileSystem.Directory.EnumerateFiles(fileSystem.Directory.GetCurrentDirectory(), "*.json", SearchOption.TopDirectoryOnly)
+        return fileSystem.Directory.EnumerateFiles(fileSystem.Directory.GetCurrentDirectory(), "*.json", SearchOption.TopDirectoryOnly)
                                        .Select(SpecSync.IO.Path.GetFileName)
-                                       .Where(f => f.StartsWith(arg.WordToComplete, StringComparison.OrdinalIgnoreCase))
-                                       .Select(f => f);
-        return fileNames;
+                                       .Where(f => f.StartsWith(completionContext.WordToComplete, StringComparison.OrdinalIgnoreCase));
     }
 
     public string? GetConfigFilePath(CliContext context)
@@ -110,12 +108,12 @@ public abstract class SpecSyncCommand : ConsoleCommand
 
     public string? GetLicenseKey(CliContext context)
     {
-        string? path = LicenseFilePath.GetValue(context);
+        string? licenseValue = LicenseFilePath.GetValue(context);
         // Mirror of GetLicensePath: the raw value is returned unchanged, and only when it is
         // recognised as a key.
-        if (LicenseFilePath.IsOmitted(context) || !LicenseReader.IsLicenseKey(path))
+        if (LicenseFilePath.IsOmitted(context) || !LicenseReader.IsLicenseKey(licenseValue))
             return null;
-        return path;
+        return licenseValue;
     }
 
     public bool? GetDisableStats(CliContext context) => DisableStats.GetValueOrNull(context);

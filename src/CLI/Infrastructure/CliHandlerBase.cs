@@ -47,9 +47,9 @@ namespace SpecSync.CLI.Infrastructure
         {
             private readonly SynchronousCommandLineAction action;
 
-            public SyncActionWrapper(SynchronousCommandLineAction _action)
+            public SyncActionWrapper(SynchronousCommandLineAction action)
             {
-                this.action = _action;
+                this.action = action;
                 this.Terminating = this.action.Terminating; 
             }
 
@@ -84,10 +84,10 @@ namespace SpecSync.CLI.Infrastructure
         /// <summary>
         ///     Initializes a new instance of the <see cref="CliHandlerBase" /> class.
         /// </summary>
-        protected CliHandlerBase(SpecSync.IO.IFileSystem fileSystem, string _description, string? _toolName = null)
+        protected CliHandlerBase(SpecSync.IO.IFileSystem fileSystem, string description, string? toolName = null)
         {
-            this.description = _description;
-            this.toolName = _toolName;
+            this.description = description;
+            this.toolName = toolName;
             this.FileSystem = fileSystem;
         }
 
@@ -229,15 +229,15 @@ namespace SpecSync.CLI.Infrastructure
         /// </summary>
         public static string GetErrorMessageChain(Exception ex)
         {
-            StringBuilder b = new StringBuilder();
+            StringBuilder messageChain = new StringBuilder();
             while (ex != null)
             {
-                b.Append("    ");
-                b.AppendLine(ex.Message);
+                messageChain.Append("    ");
+                messageChain.AppendLine(ex.Message);
                 ex = ex.InnerException!;
             }
 
-            return b.ToString();
+            return messageChain.ToString();
         }
 
         /// <summary>
@@ -311,12 +311,12 @@ namespace SpecSync.CLI.Infrastructure
                 {
                     result = action(command, context);
                 }
-                catch (Exception ex1)
+                catch (Exception originalException)
                 {
                     // If an AggregateException wraps a single exception, that exception is
                     // unwrapped so its own message is shown instead of the aggregate's generic
                     // text.
-                    Exception ex = FlattenAggregateException(ex1);
+                    Exception ex = FlattenAggregateException(originalException);
                     Console.Error.WriteLine("ERROR: " + ex.Message);
                     if (ex.InnerException != null)
                     {
@@ -331,7 +331,7 @@ namespace SpecSync.CLI.Infrastructure
                         Console.Error.WriteLine("Exception stack trace:");
                         // The stack trace comes from the original exception, aggregate wrapper
                         // included, not from the flattened one.
-                        Console.Error.WriteLine(ex1);
+                        Console.Error.WriteLine(originalException);
                         Console.Error.WriteLine(
                             "Check https://docs.example/specsync-troubleshooting for hints on typical errors.");
                     }

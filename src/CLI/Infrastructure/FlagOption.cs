@@ -8,7 +8,7 @@ namespace SpecSync.CLI.Infrastructure
 {
     public class FlagOption : ConsoleOption<bool>
     {
-        public FlagOption(string name, string description, string? @alias = null, string? seeAlsoLink = null, bool isHidden = false,
+        public FlagOption(string name, string description, string? alias = null, string? seeAlsoLink = null, bool isHidden = false,
             string[]? deprecatedAliases = null)
             : base(name, description, null, alias, "not specified", seeAlsoLink, isHidden, deprecatedAliases)
         {
