@@ -67,9 +67,9 @@ namespace SpecSync.Plugins
 
             using var packageReader = new PackageArchiveReader(_fileSystem.File.OpenRead(packageFilePath));
             var thumbprint = await GetAuthorSignatureThumbprint(packageReader);
-            var signer = thumbprint != null ? $"signed by the author certificate {thumbprint}"
+            var signatureStatus = thumbprint != null ? $"signed by the author certificate {thumbprint}"
                 : await packageReader.IsSignedAsync(CancellationToken.None) ? "signed, but without a validated author signature" : "unsigned";
-            _tracer.LogVerbose($"The plugin package '{plugin.PackageName} {version}' is {signer}.");
+            _tracer.LogVerbose($"The plugin package '{plugin.PackageName} {version}' is {signatureStatus}.");
             _tracer.LogDiag("Plugin", $"Package '{plugin.PackageName} {version}' from '{source}' in '{installFolder}', author thumbprint: {thumbprint ?? "none"}");
 
             var framework = NuGetFramework.Parse(typeof(NuGetPluginResolver).Assembly.GetCustomAttribute<TargetFrameworkAttribute>()!.FrameworkName);

@@ -152,7 +152,7 @@ namespace SpecSync.Projects
         {
             var bytes = fs.File.ReadAllBytes(path);
             var hasBom = bytes.AsSpan().StartsWith(Bom);
-            var text = Encoding.UTF8.GetString(bytes, hasBom ? 3 : 0, bytes.Length - (hasBom ? 3 : 0));
+            var text = Encoding.UTF8.GetString(bytes, hasBom ? Bom.Length : 0, bytes.Length - (hasBom ? Bom.Length : 0));
             return new FeatureFileLines
             {
                 HasBom = hasBom,
@@ -263,15 +263,15 @@ namespace SpecSync.Projects
         private static IEnumerable<string> FormatExamples(IEnumerable<LocalTestCaseExamples> examples, string indent, string keyword)
         {
             var first = true;
-            foreach (var ex in examples)
+            foreach (var example in examples)
             {
                 if (!first)
                     yield return "";
                 first = false;
-                if (ex.Tags.Any())
-                    yield return indent + string.Join(" ", ex.Tags.Select(t => "@" + t.TrimStart('@')));
-                yield return indent + keyword + ":" + (string.IsNullOrEmpty(ex.Name) ? "" : " " + ex.Name);
-                foreach (var row in FormatTable(ex.Header.Any() ? ex.Rows.Prepend(ex.Header).ToList() : ex.Rows, indent + "  "))
+                if (example.Tags.Any())
+                    yield return indent + string.Join(" ", example.Tags.Select(t => "@" + t.TrimStart('@')));
+                yield return indent + keyword + ":" + (string.IsNullOrEmpty(example.Name) ? "" : " " + example.Name);
+                foreach (var row in FormatTable(example.Header.Any() ? example.Rows.Prepend(example.Header).ToList() : example.Rows, indent + "  "))
                     yield return row;
             }
         }

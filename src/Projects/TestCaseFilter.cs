@@ -11,7 +11,7 @@ namespace SpecSync.Projects
 {
     public class TestCaseFilter
     {
-        private static readonly Regex TokenRegex = new(@"\s*(?:(?<t>[()=])|(?<t>""(?:[^""\\]|\\.)*"")|(?<t>[^\s()=""]+)|(?<bad>\S))", RegexOptions.Compiled);
+        private static readonly Regex TokenRegex = new(@"\s*(?:(?<token>[()=])|(?<token>""(?:[^""\\]|\\.)*"")|(?<token>[^\s()=""]+)|(?<bad>\S))", RegexOptions.Compiled);
 
         private readonly Func<LocalTestCase, bool> _predicate;
 
@@ -29,7 +29,7 @@ namespace SpecSync.Projects
             {
                 if (match.Groups["bad"].Success)
                     throw Error(expression, $"unexpected '{match.Value.Trim()}'");
-                tokens.Add(match.Groups["t"].Value);
+                tokens.Add(match.Groups["token"].Value);
             }
             var position = 0;
             var predicate = ParseOr(tokens, ref position, expression);

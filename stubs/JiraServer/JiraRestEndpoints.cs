@@ -68,8 +68,7 @@ public static class JiraRestEndpoints
                     return BadRequest("", errors);
                 var issue = state.AddIssue(project!, issueType!);
                 SetFields(issue, fields);
-                var self = Base(request) + "/rest/api/2/issue/" + issue.Id;
-                return Results.Json(new JsonObject { ["id"] = issue.Id, ["key"] = issue.Key, ["self"] = self }, statusCode: 201);
+                return Results.Json(new JsonObject { ["id"] = issue.Id, ["key"] = issue.Key, ["self"] = Base(request) + "/rest/api/2/issue/" + issue.Id }, statusCode: 201);
             }
         });
 
@@ -143,7 +142,7 @@ public static class JiraRestEndpoints
                 if (type == null)
                     return NotFound("No issue link type with name or id given.");
                 if (from == null || to == null)
-                    return NotFound("Issue Does Not Exist");
+                    return IssueNotFound();
                 state.AddLink(type, from, to);
                 return Results.StatusCode(201);
             }
