@@ -176,7 +176,7 @@ namespace SpecSync.CLI
             /// The cast is valid because a command is chosen only when the parsed options' type
             /// equals OptionsType.
             /// </summary>
-            public Func<ConsoleOptions, CommandResult> Action => _ => _action((TOptions) _);
+            public Func<ConsoleOptions, CommandResult> Action => options => _action((TOptions) options);
 
             public ConsoleCommand(Func<TOptions, CommandResult> action)
             {

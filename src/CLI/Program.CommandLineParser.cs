@@ -70,7 +70,7 @@ namespace SpecSync.CLI
         /// Init has no config file to load yet, so it builds a fresh configuration rooted at the
         /// current directory.
         /// </summary>
-        private static CommandResult PerformInit(InitOptions arg)
+        private static CommandResult PerformInit(InitOptions initOpt)
         {
             var config = new SpecSyncConfiguration
             {
@@ -79,16 +79,16 @@ namespace SpecSync.CLI
             // The telemetry client id depends on the base folder, so set it before anything can
             // log or report.
             TelemetryService.ClientIdProvider.SetBaseFolder(config.BaseFolder);
-            UpdateConfigWithConsoleOptions(config, arg);
+            UpdateConfigWithConsoleOptions(config, initOpt);
 
             // Init takes the thumbprint straight from the option. A null value here means the OS
             // verifies SSL.
-            config.Remote.IgnoreCertificateErrorsForThumbprint = arg.GetIgnoreCertificateErrorsForThumbprint();
+            config.Remote.IgnoreCertificateErrorsForThumbprint = initOpt.GetIgnoreCertificateErrorsForThumbprint();
 
             var executionContext = new InitializeConfigContext
             {
-                ProjectUrl = arg.GetProjectUrl(),
-                ConfigFilePath = arg.GetConfigFilePath()
+                ProjectUrl = initOpt.GetProjectUrl(),
+                ConfigFilePath = initOpt.GetConfigFilePath()
             };
             var syncEngine = InitializeSynchronizationEngine(config);
             return syncEngine.PerformInitialize(executionContext);
@@ -267,8 +267,8 @@ namespace SpecSync.CLI
             var configFile = configFilePath ??
                 Path.Combine(Directory.GetCurrentDirectory(), "specsync.json");
             var config = configLoader.Load(configFile,
-                (configFilePath == null ? SpecSyncConfigurationLoadingOptions.DefaultConfigFile : 0) |
-                (configFilePath != null ? SpecSyncConfigurationLoadingOptions.ThrowIfNotFound : 0));
+                (configFilePath == null ? SpecSyncConfigurationLoadingOptions.DefaultConfigFile : SpecSyncConfigurationLoadingOptions.None) |
+                (configFilePath != null ? SpecSyncConfigurationLoadingOptions.ThrowIfNotFound : SpecSyncConfigurationLoadingOptions.None));
 
             if (specSyncOpt.DisableStats)
                 config.ToolSettings.DisableStats = true;
@@ -312,9 +312,8 @@ namespace SpecSync.CLI
                 }
                 else
                 {
-                    var remote = config.Remote;
                     // Only filled when still null, so a value that is already set is kept.
-                    remote.ProjectUrl ??= "https://sample.ado/project";
+                    config.Remote.ProjectUrl ??= "https://sample.ado/project";
                     config.ConfigurationBaseFolder = Directory.GetCurrentDirectory();
                     config.Jira = new JiraConfiguration()
                     {

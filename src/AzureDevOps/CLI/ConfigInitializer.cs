@@ -97,9 +97,9 @@ namespace SpecSync.AzureDevOps.CLI
                 // SaveCredentialsToUserConfig stays false.
                 if (!settings.CredentialsResolvedFromUserConfig)
                 {
-                    var what = settings.IsPat ? "PAT" : "user name";
-                    _console.WriteLine($"You can save the {what} to a user-specific configuration file so that the credentials are not included to the project configuration. The user-config file is located at '{SpecSyncConfigurationLoader.UserConfigFilePath}'.");
-                    settings.SaveCredentialsToUserConfig = _console.YesNoQuestion($"Do you want to save the {what} to the user-config file", false);
+                    var credentialKind = settings.IsPat ? "PAT" : "user name";
+                    _console.WriteLine($"You can save the {credentialKind} to a user-specific configuration file so that the credentials are not included to the project configuration. The user-config file is located at '{SpecSyncConfigurationLoader.UserConfigFilePath}'.");
+                    settings.SaveCredentialsToUserConfig = _console.YesNoQuestion($"Do you want to save the {credentialKind} to the user-config file", false);
                 }
             }
 
@@ -224,12 +224,12 @@ namespace SpecSync.AzureDevOps.CLI
             if (File.Exists(SpecSyncConfigurationLoader.UserConfigFilePath))
             {
                 // Need to load the user-config before doing the rest
-                var userconfigLoader = new SpecSyncConfigurationLoader();
+                var userConfigLoader = new SpecSyncConfigurationLoader();
                 // The user-config is loaded into the same configuration object before the project
                 // URL is set, so ResolveRemoteConfiguration can match a known remote for this URL
                 // and fill in its user and password. Setting the URL first and loading afterwards
                 // could let the user-config override it.
-                userconfigLoader.LoadSingle(SpecSyncConfigurationLoader.UserConfigFilePath, specSyncConfiguration);
+                userConfigLoader.LoadSingle(SpecSyncConfigurationLoader.UserConfigFilePath, specSyncConfiguration);
                 specSyncConfiguration.Remote.ProjectUrl = settings.ProjectUrl;
                 checkTask.ResolveRemoteConfiguration(null);
             }

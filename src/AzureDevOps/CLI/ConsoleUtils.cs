@@ -150,14 +150,14 @@ namespace SpecSync.AzureDevOps.CLI
             HandleMultipleOptions(ref consoleArgs, multipleOptionNames);
             var parserResult = parser.ParseArguments(consoleArgs, commands.Select(c => c.OptionsType).ToArray());
 
-            var exitCode = CommandResult.OK;
+            var commandResult = CommandResult.OK;
             parserResult
             .WithNotParsed(errors =>
             {
                 // A version request alone is not an error. Any other parse error, help requests
                 // included, gives a non-zero exit code.
                 if (errors.Any(e => e.Tag != ErrorType.VersionRequestedError))
-                    exitCode = CommandResult.InvalidSpecSyncConfiguration;
+                    commandResult = CommandResult.InvalidSpecSyncConfiguration;
             });
 
             // A multi-verb parse yields Parsed<object>. This is null when parsing failed, and
@@ -175,23 +175,23 @@ namespace SpecSync.AzureDevOps.CLI
                 var command = commands.FirstOrDefault(c => c.OptionsType == parsedOptions.GetType());
                 if (command != null)
                 {
-                    exitCode = RunAction(command.Action, parsedOptions);
+                    commandResult = RunAction(command.Action, parsedOptions);
                 }
             }
 
             // Without parsed options, warnings are never mapped to 0.
-            var result = GetExitCode(exitCode, parsedOptions?.ZeroExitCodeForWarnings ?? false);
+            var exitCode = GetExitCode(commandResult, parsedOptions?.ZeroExitCodeForWarnings ?? false);
             if (parsedOptions?.GetVerbose() ?? false)
             {
                 using var _ = new ConsoleColorizer(ConsoleColor.DarkGray);
-                Console.WriteLine($"# Exit code: {result} ({exitCode})");
+                Console.WriteLine($"# Exit code: {exitCode} ({commandResult})");
             }
 
-            return result;
+            return exitCode;
 #pragma warning restore IDE0058 // Expression value is never used
         }
 
-        #region AI: flag preprocessor for multiple occurrences
+        #region Merging repeated options
         /// <summary>
         /// Example: "--configOverride a --configOverride b" becomes "--configOverride a;b". An
         /// occurrence that is last, or is followed by a token starting with '-', takes no part.
@@ -204,23 +204,23 @@ namespace SpecSync.AzureDevOps.CLI
             foreach (string optionName in multiParamNames)
             {
                 var multiParam = "--" + optionName;
-                var indexesAndValues = consoleArgsList.Select((p, i) => new { Param = p, Index = i })
+                var occurrences = consoleArgsList.Select((p, i) => new { Param = p, Index = i })
                                                       .Where(p => p.Param.Equals(multiParam) &&
                                                                   p.Index + 1 < consoleArgsList.Count &&
                                                                   !consoleArgsList[p.Index + 1].StartsWith("-"))
                                                       .ToArray();
 
-                if (indexesAndValues.Length < 2)
+                if (occurrences.Length < 2)
                     continue;
 
                 // replace the first instance with the combined value
-                consoleArgsList[indexesAndValues[0].Index + 1] = string.Join(";", indexesAndValues.Select(u => consoleArgsList[u.Index + 1]));
+                consoleArgsList[occurrences[0].Index + 1] = string.Join(";", occurrences.Select(u => consoleArgsList[u.Index + 1]));
 
                 // Later pairs are removed last-first so the stored indexes of earlier pairs stay
                 // valid.
-                foreach (var intervalStart in indexesAndValues.Skip(1).Reverse())
+                foreach (var occurrence in occurrences.Skip(1).Reverse())
                 {
-                    consoleArgsList.RemoveRange(intervalStart.Index, 2);
+                    consoleArgsList.RemoveRange(occurrence.Index, 2);
                 }
             }
 
@@ -263,10 +263,10 @@ namespace SpecSync.AzureDevOps.CLI
             // before the action reads them.
             PrintToolHeader(opt, opt is IVersionOptions versionOptions && versionOptions.BareOutput);
 
-            CommandResult exitCode;
+            CommandResult commandResult;
             try
             {
-                exitCode = action(opt);
+                commandResult = action(opt);
             }
             catch (Exception ex)
             {
@@ -293,12 +293,12 @@ namespace SpecSync.AzureDevOps.CLI
 
                 // Configuration errors get their own exit code. Every other exception counts as a
                 // runtime error.
-                exitCode = friendlyEx is SpecSyncConfigurationException
+                commandResult = friendlyEx is SpecSyncConfigurationException
                     ? CommandResult.InvalidSpecSyncConfiguration
                     : CommandResult.RuntimeError;
             }
 
-            return exitCode;
+            return commandResult;
         }
 
         /// <summary>

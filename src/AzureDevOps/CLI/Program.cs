@@ -51,10 +51,10 @@ namespace SpecSync.AzureDevOps.CLI
             return SynchronizationEngine.Initialize(config, null, ConfigureContainerForProduct);
         }
 
-        private static CommandResult PerformInit(InitOptions arg)
+        private static CommandResult PerformInit(InitOptions initOpt)
         {
             var initializer = new ConfigInitializer();
-            initializer.Init(arg);
+            initializer.Init(initOpt);
 
             return CommandResult.OK;
         }
@@ -121,7 +121,7 @@ namespace SpecSync.AzureDevOps.CLI
             // The same rule holds for the lines below.
             config.PublishTestResults.TestConfiguration = publishTestResultsOpt.GetTestConfiguration() ?? config.PublishTestResults.TestConfiguration;
 
-            config.PublishTestResults.TestResult.Files = publishTestResultsOpt.GetTestResultFile() ?? config.PublishTestResults.TestResult.Files;
+            config.PublishTestResults.TestResult.Files = publishTestResultsOpt.GetTestResultFiles() ?? config.PublishTestResults.TestResult.Files;
             config.PublishTestResults.TestResult.FileFormat = publishTestResultsOpt.GetTestResultFileFormat() ?? config.PublishTestResults.TestResult.FileFormat;
             config.PublishTestResults.TestResult.AttachedFiles = publishTestResultsOpt.GetAttachedFiles() ?? config.PublishTestResults.TestResult.AttachedFiles;
             config.PublishTestResults.RunName = publishTestResultsOpt.GetRunName() ?? config.PublishTestResults.RunName;
@@ -218,9 +218,9 @@ namespace SpecSync.AzureDevOps.CLI
             var configFilePath = specSyncOpt.GetConfigFilePath();
             // With no explicit path, specsync.json in the current directory is merged with the
             // defaults. An explicit path is loaded exactly.
-            var finalConfigFolder = configFilePath ?? Path.Combine(Directory.GetCurrentDirectory(), "specsync.json");
+            var configFile = configFilePath ?? Path.Combine(Directory.GetCurrentDirectory(), "specsync.json");
             var config = configLoader.Load(
-                finalConfigFolder,
+                configFile,
                 configFilePath == null
                     ? SpecSyncConfigurationLoadingOptions.MergeWithDefaults
                     : SpecSyncConfigurationLoadingOptions.Exact);

@@ -127,7 +127,7 @@ namespace SpecSync.AzureDevOps.CLI.Options
         /// Returns null to defer to the config file, otherwise a list of absolute paths split on
         /// semicolons.
         /// </summary>
-        public List<string> GetTestResultFile()
+        public List<string> GetTestResultFiles()
         {
             if (TestResultFile == USE_FROM_CONFIG_FILE)
                 return null; //use config, because it is not specified in options
@@ -318,14 +318,12 @@ namespace SpecSync.AzureDevOps.CLI.Options
             if (releaseId == null)
                 return new ReleasePipelineReferenceConfiguration();
 
-            var reference = new ReleasePipelineReferenceConfiguration
+            return new ReleasePipelineReferenceConfiguration
             {
                 ReleaseUri = GetStringEnvironmentVariable("RELEASE_RELEASEURI"),
                 ReleaseEnvironmentUri = GetStringEnvironmentVariable("RELEASE_ENVIRONMENTURI"),
                 RequestedForId = GetStringEnvironmentVariable("RELEASE_REQUESTEDFORID"),
             };
-
-            return reference;
         }
 
         private string GetStringEnvironmentVariable(string name)
